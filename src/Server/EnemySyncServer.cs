@@ -452,7 +452,7 @@ namespace EnemySyncRevamped.Server {
                 _outbox.Send(PacketId.SpawnNotice, snapshot, player.Id);
             }
             // The scene's spawn floors, also for spawners none of whose spawns survive.
-            foreach (var floor in scene.SpawnFloors) _outbox.Send(PacketId.SpawnFloor, new SpawnNoticePacket { GroupId = floor.Key.GroupId, PrefabHash = floor.Key.PrefabHash, Ordinal = floor.Value, Flags = 4 }, player.Id);
+            foreach (var floor in scene.SpawnFloors) _outbox.Send(PacketId.SpawnNotice, new SpawnNoticePacket { GroupId = floor.Key.GroupId, PrefabHash = floor.Key.PrefabHash, Ordinal = floor.Value, Flags = 4 }, player.Id);
             foreach (var group in scene.Groups.Values) {
                 SendOwner(group, player.Id);
                 foreach (var state in group.FsmStates.Values) {

@@ -517,7 +517,7 @@ namespace EnemySyncRevamped.Core.Client
         {
             // Amounts of zero or less are not sent.
             if (amount <= 0) return;
-            Host.Send(RawDamage, new DamagePacket
+            Host.Send(PacketId.Damage, new DamagePacket
             {
                 EntityId = enemy.Id,
                 GroupId = enemy.Root.Id,
@@ -667,7 +667,7 @@ namespace EnemySyncRevamped.Core.Client
             // With no known owner, the owner is not away. A non-normal status or an unknown
             // position counts as away, and otherwise away means more than 30 units from the enemy.
             if (root.OwnerId == ushort.MaxValue) return false;
-            if (Host.GetPlayerStatus(root.OwnerId) != PlayerStatusKind.Normal) return true;
+            if (Host.GetPlayerStatus(root.OwnerId) != CocoonStatus.Standing) return true;
             if (!Host.TryGetPlayerPosition(root.OwnerId, out float ox, out float oy)) return true;
             var pose = root.Body.Pose;
             return EnemyCore.Distance(ox, oy, pose.X, pose.Y) > 30f;

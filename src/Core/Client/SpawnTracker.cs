@@ -521,7 +521,7 @@ namespace EnemySyncRevamped.Core.Client
                 PrefabHash = tracked.Kind.Item2,
                 Ordinal = tracked.Ordinal,
                 SpawnId = core.Id,
-                Flags = SpawnNoticeFlags.Removed,
+                Flags = SpawnNoticePacket.FlagRemoved,
             });
             _client.Host.Verbose($"'{core.Key}' was removed by the game; telling the room");
         }

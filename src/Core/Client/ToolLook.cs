@@ -72,9 +72,9 @@ namespace EnemySyncRevamped.Core.Client
                 if (part.Is(ToolPartKind.Tinted))
                 {
                     // Two bits hold the tint kind; the value follows only when the kind is not
-                    // Original, keeping its low 24 bits.
+                    // None, keeping its low 24 bits.
                     writer.Write((byte)look.Tint, 2);
-                    if (look.Tint != ToolTint.Original)
+                    if (look.Tint != ToolTint.None)
                         writer.Write((uint)look.TintValue & 0xFFFFFF, 24);
                 }
                 // Example: an active part with Picture and Turns, visible and with Turn 0, writes
@@ -137,7 +137,7 @@ namespace EnemySyncRevamped.Core.Client
                 if (part.Is(ToolPartKind.Tinted))
                 {
                     look.Tint = (ToolTint)(byte)reader.Read(2);
-                    if (look.Tint != ToolTint.Original)
+                    if (look.Tint != ToolTint.None)
                         look.TintValue = (int)reader.Read(24);
                 }
                 // A clear flag leaves Turn at 0, matching the writer, which sets the flag only
