@@ -7,7 +7,6 @@
  * loads, and registers the scenes that are already open.
  */
 using EnemySyncRevamped.Client;
-using EnemySyncRevamped.CocoonEnemy;
 using EnemySyncRevamped.Protocol;
 using SSMP.Api.Client;
 using SSMP.Api.Client.Networking;
