@@ -1,0 +1,238 @@
+/*
+ * Stand-in for the Unity engine's object model (UnityEngine): objects, game objects holding their
+ * components, transforms with parents and children, vectors and rotations. Nothing is rendered; a
+ * destroyed object compares equal to null, as in Unity.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        internal static readonly List<Object> All = new List<Object>();
+        internal bool Destroyed;
+
+        public string name { get; set; } = "";
+
+        protected Object() { All.Add(this); }
+
+        public static bool operator ==(Object a, Object b) => ReferenceEquals(a, null) || a.Destroyed ? ReferenceEquals(b, null) || b.Destroyed : ReferenceEquals(a, b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => o != null;
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && this == null;
+        public override int GetHashCode() => base.GetHashCode();
+
+        public static void Destroy(Object target) => DestroyImmediate(target);
+        public static void Destroy(Object target, float delay) => DestroyImmediate(target);
+        public static void DestroyImmediate(Object target)
+        {
+            if (target == null) return;
+            if (target is GameObject go)
+            {
+                foreach (Transform child in go.transform.Children.ToArray()) DestroyImmediate(child.gameObject);
+                go.transform.SetParent(null);
+                foreach (Component c in go.Components.ToArray()) DestroyImmediate(c);
+            }
+            else if (target is Component component) component.gameObject.Components.Remove(component);
+            target.Destroyed = true;
+            All.Remove(target);
+        }
+
+        public static void DontDestroyOnLoad(Object target) { if (target is GameObject go) go.SceneName = "DontDestroyOnLoad"; }
+
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+        {
+            GameObject copy = Clone(original, null);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            return copy;
+        }
+
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
+        {
+            GameObject copy = Clone(original, parent);
+            copy.transform.localPosition = original.transform.localPosition;
+            return copy;
+        }
+
+        private static GameObject Clone(GameObject original, Transform parent)
+        {
+            var copy = new GameObject(original.name + "(Clone)") { SceneName = original.SceneName };
+            copy.SetActive(original.activeSelf);
+            copy.transform.SetParent(parent);
+            copy.transform.localScale = original.transform.localScale;
+            foreach (Component c in original.Components)
+                if (!(c is Transform)) copy.AddComponent(c.GetType());
+            foreach (Transform child in original.transform.Children) Clone(child.gameObject, copy.transform);
+            return copy;
+        }
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().ToArray();
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> Components = new List<Component>();
+        internal string SceneName = SceneManagement.SceneManager.ActiveName;
+        private bool _active = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) { this.name = name; AddComponent(typeof(Transform)); }
+
+        public Transform transform => (Transform)Components[0];
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public bool activeSelf => _active;
+        public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public SceneManagement.Scene scene => new SceneManagement.Scene(SceneName);
+
+        public void SetActive(bool value) => _active = value;
+
+        public Component AddComponent(Type type)
+        {
+            var component = (Component)Activator.CreateInstance(type);
+            component.gameObject = this;
+            Components.Add(component);
+            (component as MonoBehaviour)?.Awaken();
+            return component;
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
+        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject.transform;
+        public new string name { get => gameObject.name; set => gameObject.name = value; }
+
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var found = new List<T>();
+            void Walk(Transform t)
+            {
+                if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+                found.AddRange(t.gameObject.GetComponents<T>());
+                foreach (Transform child in t.Children) Walk(child);
+            }
+            Walk(transform);
+            return found.ToArray();
+        }
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (t.gameObject.GetComponent<T>() is T found && found != null) return found;
+            return default;
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
+
+    /// <summary>The frame loop calls Start once, then Update and LateUpdate on active, enabled behaviours.</summary>
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool Started;
+
+        internal void Awaken() => Call("Awake");
+        internal void Call(string method) =>
+            GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(this, null);
+    }
+
+    public sealed class Transform : Component
+    {
+        internal readonly List<Transform> Children = new List<Transform>();
+        private Transform _parent;
+
+        public Vector3 localPosition { get; set; }
+        public Vector3 localScale { get; set; } = new Vector3(1, 1, 1);
+        public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+
+        public Vector3 position
+        {
+            get => _parent == null ? localPosition : _parent.position + localPosition;
+            set => localPosition = _parent == null ? value : value - _parent.position;
+        }
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                Vector3 s = _parent == null ? new Vector3(1, 1, 1) : _parent.lossyScale;
+                return new Vector3(s.x * localScale.x, s.y * localScale.y, s.z * localScale.z);
+            }
+        }
+
+        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform root => _parent == null ? this : _parent.root;
+        public int childCount => Children.Count;
+
+        public void SetParent(Transform parent) => SetParent(parent, true);
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            Vector3 world = position;
+            _parent?.Children.Remove(this);
+            _parent = parent;
+            parent?.Children.Add(this);
+            if (worldPositionStays) position = world;
+        }
+
+        public Transform GetChild(int index) => Children[index];
+        public Transform Find(string name) => Children.FirstOrDefault(c => c.name == name);
+    }
+
+    public struct Vector2
+    {
+        public float x, y;
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+    }
+
+    public struct Vector3
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z = 0) { this.x = x; this.y = y; this.z = z; }
+        public static Vector3 zero => new Vector3(0, 0, 0);
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+    }
+
+    /// <summary>Rotations are kept as Euler angles in degrees; only the z turn is used in 2D.</summary>
+    public struct Quaternion
+    {
+        public Vector3 eulerAngles;
+        public static Quaternion identity => default;
+        public static Quaternion Euler(float x, float y, float z) => new Quaternion { eulerAngles = new Vector3(x, y, z) };
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public Scene(string name) { this.name = name; }
+        public string name { get; }
+    }
+
+    public static class SceneManager
+    {
+        internal static string ActiveName = "";
+    }
+}
