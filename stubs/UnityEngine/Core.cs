@@ -144,10 +144,13 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
     }
 
-    /// <summary>The frame loop calls Start once, then Update and LateUpdate on active, enabled behaviours.</summary>
+    /// <summary>The frame loop calls Start once, then Update, LateUpdate and a step of each coroutine on active, enabled behaviours.</summary>
     public class MonoBehaviour : Behaviour
     {
         internal bool Started;
+        internal readonly List<System.Collections.IEnumerator> Routines = new List<System.Collections.IEnumerator>();
+
+        public void StartCoroutine(System.Collections.IEnumerator routine) => Routines.Add(routine);
 
         internal void Awaken() => Call("Awake");
         internal void Call(string method) =>
@@ -225,14 +228,52 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
+    public enum LoadSceneMode { Single, Additive }
+
     public struct Scene
     {
         public Scene(string name) { this.name = name; }
         public string name { get; }
+        public bool isLoaded => SceneManager.Loaded.Contains(name);
+        public bool IsValid() => !string.IsNullOrEmpty(name);
+        public GameObject[] GetRootGameObjects()
+        {
+            string scene = name;
+            return Object.All.OfType<GameObject>().Where(go => go.SceneName == scene && go.transform.parent == null).ToArray();
+        }
+        public static bool operator ==(Scene a, Scene b) => a.name == b.name;
+        public static bool operator !=(Scene a, Scene b) => a.name != b.name;
+        public override bool Equals(object other) => other is Scene scene && scene == this;
+        public override int GetHashCode() => (name ?? "").GetHashCode();
     }
 
+    /// <summary>The host loads one scene at a time: the old one unloads with its objects, the new one becomes active.</summary>
     public static class SceneManager
     {
         internal static string ActiveName = "";
+        internal static readonly List<string> Loaded = new List<string>();
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+
+        public static int sceneCount => Loaded.Count;
+        public static Scene GetSceneAt(int index) => new Scene(Loaded[index]);
+        public static Scene GetActiveScene() => new Scene(ActiveName);
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.SceneName = scene.name;
+
+        internal static void Load(string name)
+        {
+            Scene old = GetActiveScene();
+            if (Loaded.Remove(ActiveName))
+            {
+                foreach (GameObject go in old.GetRootGameObjects()) Object.DestroyImmediate(go);
+                sceneUnloaded?.Invoke(old);
+            }
+            ActiveName = name;
+            Loaded.Add(name);
+            activeSceneChanged?.Invoke(old, GetActiveScene());
+            sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
+        }
     }
 }
