@@ -32,6 +32,53 @@ public struct HitInstance
     public float Multiplier;
     public bool IsHeroDamage;
     public ToolItem RepresentingTool;
+    public float MagnitudeMultiplier;
+    public float StunDamage;
+    public SpecialTypes SpecialType;
+    public EnemyHitEffectsProfile.EffectsTypes HitEffectsType;
+    public bool CanWeakHit, CriticalHit, NonLethal, IsFirstHit, RageHit;
+
+    /// <summary>The hit's direction, or for a direction-less hit the side the source stands on.</summary>
+    public float GetActualDirection(Transform target) =>
+        Direction != 0 || Source == null || target == null ? Direction : Source.transform.position.x > target.position.x ? 180f : 0f;
+}
+
+[Flags] public enum SpecialTypes { None = 0, Piercer = 1, Acid = 2 }
+
+public class EnemyHitEffectsProfile : ScriptableObject
+{
+    public enum EffectsTypes { Normal, WeakHit, BlackThread }
+}
+
+public static class DirectionUtils
+{
+    /// <summary>0 right, 1 up, 2 left, 3 down.</summary>
+    public static int GetCardinalDirection(float degrees)
+    {
+        float d = (degrees % 360f + 360f) % 360f;
+        return d < 45f || d >= 315f ? 0 : d < 135f ? 1 : d < 225f ? 2 : 3;
+    }
+}
+
+public static class ObjectPoolExtensions
+{
+    public static GameObject Spawn(this GameObject prefab, Vector3 position, Quaternion rotation) =>
+        ObjectPool.Spawn(prefab, null, position, rotation, false);
+
+    public static T Spawn<T>(this T prefab, Vector3 position) where T : Component =>
+        ObjectPool.Spawn(prefab.gameObject, null, position, Quaternion.identity, false).GetComponent<T>();
+
+    public static void SetRotation2D(this Transform transform, float rotation) => transform.eulerAngles = new Vector3(0, 0, rotation);
+}
+
+public interface IHitEffectReciever
+{
+    void ReceiveHitEffect(HitInstance hitInstance);
+}
+
+public class BlackThreadState : MonoBehaviour
+{
+    public bool IsVisiblyThreaded { get; set; }
 }
 
 public interface IHitResponder
@@ -49,15 +96,38 @@ public interface IHitResponder
 
 public class ToolItem : ScriptableObject
 {
-    public bool IsEquipped { get; set; }
-}
+    public struct UsageOptions { public GameObject ThrowPrefab; }
+    public struct Data { public int AmountLeft; }
 
-public class ScriptableObject : UnityEngine.Object { }
+    public bool IsEquipped { get; set; }
+    public ToolItemType Type { get; set; }
+    public UsageOptions Usage;
+    public Data SavedData;
+}
 
 public class HealthManager : MonoBehaviour, IHitResponder, ITagDamageTakerOwner
 {
     public int hp = 10;
     private bool isDead;
+    public bool immuneToNailAttacks;
+    public Vector3 effectOrigin;
+    public GameObject slashImpactPrefab;
+    private GameObject strikeNailPrefab;
+    public bool hasBlackThreadState;
+    public BlackThreadState blackThreadState;
+    public IHitEffectReciever hitEffectReceiver;
+    public TagDamageTaker tagDamageTaker;
+    public int hitsTaken;
+    public float damageScale = 1f;
+
+    public HitInstance ApplyDamageScaling(HitInstance hitInstance)
+    {
+        hitInstance.DamageDealt = Mathf.RoundToInt(hitInstance.DamageDealt * damageScale);
+        return hitInstance;
+    }
+
+    public bool IsBlockingByDirection(int cardinalDirection, AttackTypes attackType, SpecialTypes specialType = SpecialTypes.None) => false;
+    public bool IsImmuneTo(HitInstance hitInstance) => hitInstance.AttackType == AttackTypes.Nail && immuneToNailAttacks;
 
     public event Action OnDeath;
 
@@ -71,7 +141,10 @@ public class HealthManager : MonoBehaviour, IHitResponder, ITagDamageTakerOwner
 
     public void TakeDamage(HitInstance hitInstance)
     {
-        if (isDead) return;
+        if (isDead || IsImmuneTo(hitInstance)) return;
+        hitsTaken++;
+        hitEffectReceiver?.ReceiveHitEffect(hitInstance);
+        hitInstance = ApplyDamageScaling(hitInstance);
         hp -= Mathf.RoundToInt(hitInstance.DamageDealt * (hitInstance.Multiplier == 0 ? 1f : hitInstance.Multiplier));
         if (hp <= 0) Die(hitInstance.Direction, hitInstance.AttackType, hitInstance.NailElement, hitInstance.Source, false, 1f, false, false);
     }
@@ -109,6 +182,7 @@ public class DamageTag : ScriptableObject
     public struct DamageTagInstance { public int amount; }
 
     public int damageAmount = 1;
+    public int TotalHitLimit;
 
     public void OnHit(ITagDamageTakerOwner owner)
     {
@@ -116,14 +190,28 @@ public class DamageTag : ScriptableObject
     }
 }
 
+/// <summary>Each tag on the stack deals a hit every tick until its hits run out.</summary>
 public class TagDamageTaker : MonoBehaviour
 {
-    private readonly List<DamageTag> stack = new List<DamageTag>();
+    public class DamageTagInfo { public int HitsLeft; }
 
-    public void AddDamageTagToStack(DamageTag damageTag)
+    public ITagDamageTakerOwner owner;
+    public Dictionary<DamageTag, DamageTagInfo> TaggedDamage { get; } = new Dictionary<DamageTag, DamageTagInfo>();
+
+    public void AddDamageTagToStack(DamageTag damageTag, int hitAmountOverride = -1)
     {
-        stack.Add(damageTag);
-        damageTag.OnHit(GetComponent<ITagDamageTakerOwner>());
+        int hits = hitAmountOverride > 0 ? hitAmountOverride : Math.Max(damageTag.TotalHitLimit, 1);
+        if (TaggedDamage.TryGetValue(damageTag, out DamageTagInfo info)) info.HitsLeft = Math.Max(info.HitsLeft, hits);
+        else TaggedDamage[damageTag] = new DamageTagInfo { HitsLeft = hits };
+    }
+
+    private void Update()
+    {
+        foreach (KeyValuePair<DamageTag, DamageTagInfo> tag in new List<KeyValuePair<DamageTag, DamageTagInfo>>(TaggedDamage))
+        {
+            tag.Key.OnHit(owner ?? GetComponent<ITagDamageTakerOwner>());
+            if (--tag.Value.HitsLeft <= 0) TaggedDamage.Remove(tag.Key);
+        }
     }
 }
 
@@ -135,6 +223,7 @@ public class DamageEnemies : MonoBehaviour
     public AttackTypes attackType;
     public float direction;
     public PlayMakerFSM dealtDamageFSM;
+    public ToolItem representingTool;
     private readonly List<HitResponse> currentDamageBuffer = new List<HitResponse>();
 
     public void DoDamage(GameObject target, bool isFirstHit)
@@ -148,7 +237,7 @@ public class DamageEnemies : MonoBehaviour
     public void ProcessDamageBuffer()
     {
         foreach (HitResponse response in currentDamageBuffer)
-            response.Target.Hit(new HitInstance { Source = gameObject, AttackType = attackType, DamageDealt = damageDealt, Direction = direction, Multiplier = 1f });
+            response.Target.Hit(new HitInstance { Source = gameObject, AttackType = attackType, DamageDealt = damageDealt, Direction = direction, Multiplier = 1f, RepresentingTool = representingTool });
         currentDamageBuffer.Clear();
         HeroController.instance?.RecoilDown();
     }
@@ -193,6 +282,8 @@ public class HeroController : MonoBehaviour
     public void AddSilk(int amount, bool heroEffect) => playerData.silk += amount;
     public void TakeSilk(int amount) => playerData.silk = Math.Max(0, playerData.silk - amount);
     public void TakeSilk(int amount, SilkSpool.SilkTakeSource source) => TakeSilk(amount);
+    public void AddHealth(int amount) => playerData.health = Math.Min(playerData.CurrentMaxHealth, playerData.health + amount);
+    public void TakeHealth(int amount) => playerData.TakeHealth(amount);
     public void TakeGeo(int amount) => playerData.geo = Math.Max(0, playerData.geo - amount);
 
     public void RelinquishControl() { controlReqlinquished = true; acceptingInput = false; }
@@ -252,6 +343,7 @@ public class PlayerData
     public int silk;
     public int geo;
     public bool hasNeedolin;
+    public bool blackThreadWorld, skullKingDefeated, skullKingKilled, skullKingInvaded, skullKingWillInvade;
     public int pilgrimGroupBonegrave, enemyGroupAnt04, mapperFightGroup, halfwayCrowEnemyGroup;
     public string PreviousMazeScene = "", PreviousMazeDoor = "", PreviousMazeTargetDoor = "";
     private readonly Dictionary<string, Vector3> vectors = new Dictionary<string, Vector3>();
@@ -269,6 +361,13 @@ public class GameManager : MonoBehaviour
     public bool isPaused;
     public GlobalEnums.GameState GameState = GlobalEnums.GameState.PLAYING;
     public System.Random SceneSeededRandom = new System.Random();
+    public string nextSceneName = "";
+    public bool IsInSceneTransition;
+    public int timeSlowedCount;
+    public CustomSceneManager sm;
+    public AsyncOperationHandle<GameObject> heroPrefabHandle;
+
+    public string GetSceneNameString() => sceneName;
 
     public GameManager() { instance = this; }
 
@@ -363,15 +462,161 @@ public class ActivateRandomChildren : MonoBehaviour
     }
 }
 
-public class tk2dSprite : MonoBehaviour { }
+public class tk2dBaseSprite : MonoBehaviour
+{
+    public Color color = Color.white;
+}
+
+/// <summary>A sprite whose material keywords and floats are kept by name.</summary>
+public class tk2dSprite : tk2dBaseSprite
+{
+    private readonly HashSet<string> keywords = new HashSet<string>();
+    public Dictionary<int, float> materialFloats = new Dictionary<int, float>();
+
+    public bool HasKeyword(string keyword) => keywords.Contains(keyword);
+    public void EnableKeyword(string keyword) => keywords.Add(keyword);
+    public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+    public void SetFloat(int propertyId, float value) => materialFloats[propertyId] = value;
+}
 
 public class tk2dSpriteAnimationClip
 {
     public string name;
 }
 
+public class tk2dSpriteAnimation : MonoBehaviour
+{
+    public tk2dSpriteAnimationClip[] clips = new tk2dSpriteAnimationClip[0];
+
+    public int GetClipIdByName(string name) => Array.FindIndex(clips, c => c != null && c.name == name);
+    public int GetClipIdByName(tk2dSpriteAnimationClip clip) => Array.IndexOf(clips, clip);
+    public tk2dSpriteAnimationClip GetClipById(int id) => id >= 0 && id < clips.Length ? clips[id] : null;
+}
+
 public class tk2dSpriteAnimator : MonoBehaviour
 {
+    public tk2dSpriteAnimation Library;
+    public bool playAutomatically = true;
+    public bool playAutomaticallyOnEnable;
     public tk2dSpriteAnimationClip CurrentClip { get; private set; }
-    public void Play(string name) => CurrentClip = new tk2dSpriteAnimationClip { name = name };
+    public int CurrentFrame { get; private set; }
+
+    public void Play(tk2dSpriteAnimationClip clip) { CurrentClip = clip; CurrentFrame = 0; }
+    public void PlayFromFrame(int frame) => CurrentFrame = frame;
 }
+
+public class CustomSceneManager : MonoBehaviour
+{
+    public bool HeroKeepHealth;
+}
+
+/// <summary>The load handle of an addressable asset.</summary>
+public struct AsyncOperationHandle<T>
+{
+    public T Result;
+    public bool IsDone;
+    public bool IsValid() => Result != null;
+}
+
+public static class AudioSourcePriority { public const int SPAWNED_ACTOR_PRIORITY = 128; }
+
+public static class AudioEventManager
+{
+    public static bool TryPlayAudioClip(AudioClip clip, AudioSource prefab, Vector3 position) => clip != null && prefab != null;
+}
+
+public static class GlobalSettings
+{
+    public static class Gameplay
+    {
+        public static ToolItem PoisonPouchTool = new ToolItem { name = "Poison Pouch" };
+        public static ToolItem LuckyDiceTool = new ToolItem { name = "Lucky Dice" };
+        public static ToolItem BarbedWireTool = new ToolItem { name = "Barbed Wire" };
+        public static ToolItem FracturedMaskTool = new ToolItem { name = "Fractured Mask" };
+        public static float BarbedWireDamageTakenMultiplier = 2f;
+    }
+
+    public static class Audio
+    {
+        public static AudioSource DefaultAudioSourcePrefab;
+    }
+}
+
+public enum ToolItemType { Red, Blue, Yellow, Skill }
+public enum ToolsActiveStates { Active, Cutscene, Hazard }
+
+public static class ToolItemManager
+{
+    public static readonly List<ToolItem> Tools = new List<ToolItem>();
+    public static bool IsCustomToolOverride;
+    public static ToolsActiveStates ActiveState;
+    public static List<ToolItem> GetAllTools() => Tools;
+}
+
+public class InputHandler : MonoBehaviour
+{
+    public class HeroActions { public InControl.PlayerAction QuickMap = new InControl.PlayerAction(); }
+
+    public HeroActions inputActions = new HeroActions();
+    public InControl.BindingSourceType lastActiveController = InControl.BindingSourceType.KeyBindingSource;
+}
+
+public static class ManagerSingleton<T> where T : UnityEngine.Object
+{
+    public static T Instance => UnityEngine.Resources.FindObjectsOfTypeAll<T>() is { Length: > 0 } found ? found[0] : null;
+}
+
+public static class TimeManager
+{
+    public class TimeControlInstance
+    {
+        public float TimeScale;
+        public void Release() => _timeControlInstances.Remove(this);
+    }
+
+    public static List<TimeControlInstance> _timeControlInstances = new List<TimeControlInstance>();
+    public static float CameraShakeTimeScale = 1f;
+    public static float TimeScale = 1f;
+}
+
+public class BossSceneController : MonoBehaviour
+{
+    public static BossSceneController Instance;
+    public static bool IsBossScene => Instance != null;
+    public int BossLevel;
+}
+
+public class FullQuestBase : ScriptableObject
+{
+    public bool IsAccepted;
+}
+
+public static class QuestManager
+{
+    public static readonly Dictionary<string, FullQuestBase> Quests = new Dictionary<string, FullQuestBase>();
+    public static FullQuestBase GetQuest(string questName) => Quests.TryGetValue(questName, out FullQuestBase quest) ? quest : null;
+}
+
+public class HealthCocoon : MonoBehaviour
+{
+    private AudioClip deathSound;
+    private GameObject[] slashEffects;
+}
+
+public class EnemyDeathEffects : MonoBehaviour
+{
+    public struct AudioEvent { public AudioClip Clip; }
+
+    private AudioEvent enemyDamageAudio;
+}
+
+public class PoisonTintBase : MonoBehaviour
+{
+    public static readonly int HueShiftPropId = "_HueShift".GetHashCode();
+    public bool isStateOverridden;
+    public bool isPoisonOverride;
+}
+
+public class PoisonTintSpriteRenderer : PoisonTintBase { }
+public class AutoRecycleSelf : MonoBehaviour { }
+public class FlintUseEffects : MonoBehaviour { }

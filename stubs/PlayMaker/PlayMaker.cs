@@ -21,7 +21,8 @@ namespace HutongGames.PlayMaker
         public FsmState[] States { get; set; } = new FsmState[0];
         public FsmState ActiveState { get; private set; }
         public string ActiveStateName => ActiveState?.Name ?? "";
-        public bool IsSubFsm { get; set; }
+        public bool IsSubFsm => Host != null;
+        public Fsm Host { get; set; }
         public bool Started { get; private set; }
         public bool IsSwitchingState => _switchTo != null;
 
@@ -79,20 +80,63 @@ namespace HutongGames.PlayMaker
 
         private void SwitchPending() { if (_switchTo != null) SwitchState(_switchTo); }
 
-        private void EnterState(FsmState state) => state.OnEnter();
-        private void UpdateState(FsmState state) => state.OnUpdate(a => a.OnUpdate());
-        private void FixedUpdateState(FsmState state) => state.OnUpdate(a => a.OnFixedUpdate());
-        private void LateUpdateState(FsmState state) => state.OnUpdate(a => a.OnLateUpdate());
+        private void EnterState(FsmState state) => FsmExecutionStack.Run(this, state.OnEnter);
+        private void UpdateState(FsmState state) => FsmExecutionStack.Run(this, () => state.OnUpdate(a => a.OnUpdate()));
+        private void FixedUpdateState(FsmState state) => FsmExecutionStack.Run(this, () => state.OnUpdate(a => a.OnFixedUpdate()));
+        private void LateUpdateState(FsmState state) => FsmExecutionStack.Run(this, () => state.OnUpdate(a => a.OnLateUpdate()));
+    }
+
+    public static class FsmExecutionStack
+    {
+        private static readonly Stack<Fsm> fsmExecutionStack = new Stack<Fsm>();
+
+        public static Fsm ExecutingFsm => fsmExecutionStack.Count > 0 ? fsmExecutionStack.Peek() : null;
+
+        internal static void Run(Fsm fsm, System.Action step)
+        {
+            fsmExecutionStack.Push(fsm);
+            try { step(); }
+            finally { fsmExecutionStack.Pop(); }
+        }
+    }
+
+    public class FunctionCall
+    {
+        public string FunctionName { get; set; }
+    }
+
+    /// <summary>The saved form of a state's actions: their type names and the calls they make.</summary>
+    public class ActionData
+    {
+        public List<string> ActionNames { get; } = new List<string>();
+        public List<FunctionCall> functionCallParams { get; } = new List<FunctionCall>();
     }
 
     public class FsmState
     {
-        private bool _finished;
+        private bool finished;
 
         public string Name { get; set; }
         public Fsm Fsm { get; set; }
         public FsmStateAction[] Actions { get; set; } = new FsmStateAction[0];
         public FsmTransition[] Transitions { get; set; } = new FsmTransition[0];
+        public FsmStateAction ActiveAction { get; private set; }
+
+        public ActionData ActionData
+        {
+            get
+            {
+                var data = new ActionData();
+                foreach (FsmStateAction action in Actions)
+                {
+                    data.ActionNames.Add(action.GetType().FullName);
+                    if (action is Actions.SendMessage send) data.functionCallParams.Add(send.functionCall);
+                }
+                return data;
+            }
+        }
+
+        public bool HasFinishedTransition() => Transitions.Any(t => t.EventName == "FINISHED");
 
         public FsmState AddTransition(string eventName, string toState)
         {
@@ -102,7 +146,7 @@ namespace HutongGames.PlayMaker
 
         internal void OnEnter()
         {
-            _finished = false;
+            finished = false;
             foreach (FsmStateAction action in Actions) { action.Fsm = Fsm; action.State = this; action.Finished = false; }
             ActivateActions(0);
         }
@@ -111,6 +155,7 @@ namespace HutongGames.PlayMaker
         {
             foreach (FsmStateAction action in Actions.Where(a => !a.Finished).ToArray())
             {
+                ActiveAction = action;
                 step(action);
                 if (Fsm.ActiveState != this) return;
             }
@@ -123,6 +168,7 @@ namespace HutongGames.PlayMaker
         {
             for (int i = startIndex; i < Actions.Length; i++)
             {
+                ActiveAction = Actions[i];
                 Actions[i].OnEnter();
                 if (Fsm.IsSwitchingState) return;
             }
@@ -131,8 +177,8 @@ namespace HutongGames.PlayMaker
 
         public bool CheckAllActionsFinished()
         {
-            if (_finished || Fsm.IsSwitchingState || Actions.Any(a => !a.Finished)) return false;
-            _finished = true;
+            if (finished || Fsm.IsSwitchingState || Actions.Any(a => !a.Finished)) return false;
+            finished = true;
             Fsm.SendEvent("FINISHED");
             return true;
         }
@@ -145,7 +191,7 @@ namespace HutongGames.PlayMaker
         public GameObject Owner => Fsm?.GameObject;
         public bool Finished { get; set; }
 
-        public virtual void OnEnter() { }
+        public virtual void OnEnter() => Finish();
         public virtual void OnUpdate() { }
         public virtual void OnFixedUpdate() { }
         public virtual void OnLateUpdate() { }
@@ -161,7 +207,15 @@ namespace HutongGames.PlayMaker
 
     public class FsmGameObject
     {
+        public FsmGameObject() { }
+        public FsmGameObject(string name) { Name = name; }
+        public string Name { get; set; } = "";
         public GameObject Value { get; set; }
+    }
+
+    public class FsmBool
+    {
+        public bool Value { get; set; }
     }
 
     public enum OwnerDefaultOption { UseOwner, SpecifyGameObject }
@@ -175,6 +229,96 @@ namespace HutongGames.PlayMaker
 
 namespace HutongGames.PlayMaker.Actions
 {
+    /// <summary>Calls the named method on the owner's behaviours.</summary>
+    public class SendMessage : FsmStateAction
+    {
+        public FunctionCall functionCall = new FunctionCall();
+
+        public override void OnEnter()
+        {
+            foreach (MonoBehaviour behaviour in Owner.GetComponents<MonoBehaviour>()) behaviour.Call(functionCall.FunctionName);
+            Finish();
+        }
+    }
+
+    /// <summary>Moves the target to a position.</summary>
+    public class SetPosition : FsmStateAction
+    {
+        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
+        public Vector3 vector;
+
+        public override void OnEnter()
+        {
+            GameObject target = Fsm.GetOwnerDefaultTarget(gameObject);
+            if (target != null) target.transform.position = vector;
+            Finish();
+        }
+    }
+
+    /// <summary>Turns the target's renderer on or off.</summary>
+    public class SetMeshRenderer : FsmStateAction
+    {
+        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
+        public FsmBool active = new FsmBool();
+
+        public override void OnEnter()
+        {
+            Renderer renderer = Fsm.GetOwnerDefaultTarget(gameObject)?.GetComponent<Renderer>();
+            if (renderer != null) renderer.enabled = active.Value;
+            Finish();
+        }
+    }
+
+    /// <summary>Turns the target's collider on or off.</summary>
+    public class SetCollider : FsmStateAction
+    {
+        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
+        public FsmBool active = new FsmBool();
+
+        public override void OnEnter()
+        {
+            Collider2D collider = Fsm.GetOwnerDefaultTarget(gameObject)?.GetComponent<Collider2D>();
+            if (collider != null) collider.enabled = active.Value;
+            Finish();
+        }
+    }
+
+    /// <summary>Makes the target's body kinematic or dynamic.</summary>
+    public class SetIsKinematic2d : FsmStateAction
+    {
+        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
+        public FsmBool isKinematic = new FsmBool();
+
+        public override void OnEnter()
+        {
+            Rigidbody2D body = Fsm.GetOwnerDefaultTarget(gameObject)?.GetComponent<Rigidbody2D>();
+            if (body != null) body.isKinematic = isKinematic.Value;
+            Finish();
+        }
+    }
+
+    public class SetMeshRendererEveryFrame : SetMeshRenderer { }
+
+    // Movement actions on a target; here they name their target and finish.
+    public class AnimateRigidBody2DPositionTo : FsmStateAction { public FsmOwnerDefault GameObject = new FsmOwnerDefault(); }
+    public class AnimateRigidBody2DPositionToV2 : FsmStateAction { public FsmOwnerDefault GameObject = new FsmOwnerDefault(); }
+    public class AnimateRigidBodyYPositionTo : FsmStateAction { public FsmOwnerDefault GameObject = new FsmOwnerDefault(); }
+    public class AnimatePositionTo : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class MovePosition2dV2 : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class RigidBody2DSetPositionSafe : FsmStateAction { public FsmOwnerDefault Target = new FsmOwnerDefault(); }
+    public class SetPosition2D : FsmStateAction { public FsmOwnerDefault GameObject = new FsmOwnerDefault(); }
+    public class SetPosition2d : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class SetPositionToObject : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class SetPositionToObject2D : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class Translate : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class SetVelocity2d : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class SetVelocityAsAngle : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class DecelerateV2 : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class DecelerateXY : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class AccelerateToY : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class AddForce2d : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class ShoveFromWall : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+
     /// <summary>Picks one child of the owner at random and keeps it in Result.</summary>
     public class GetRandomChild : FsmStateAction
     {
@@ -207,8 +351,11 @@ namespace HutongGames.PlayMaker.Actions
     }
 }
 
+public class FsmTemplate : ScriptableObject { }
+
 public class PlayMakerFSM : MonoBehaviour
 {
+    public FsmTemplate FsmTemplate { get; set; }
     public Fsm Fsm { get; } = new Fsm();
     public string FsmName { get => Fsm.Name; set => Fsm.Name = value; }
     public string ActiveStateName => Fsm.ActiveStateName;

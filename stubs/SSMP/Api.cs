@@ -31,6 +31,7 @@ namespace SSMP.Api.Client
         ushort Id { get; }
         bool IsInLocalScene { get; }
         UnityEngine.GameObject PlayerObject { get; }
+        UnityEngine.GameObject PlayerContainer { get; }
     }
 
     public interface IServerSettings

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -15,6 +16,7 @@ namespace UnityEngine
         internal bool Destroyed;
 
         public string name { get; set; } = "";
+        public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
 
         protected Object() { All.Add(this); }
 
@@ -73,6 +75,7 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().ToArray();
+        public static T GetBuiltinResource<T>(string path) where T : Object => null;
     }
 
     public sealed class GameObject : Object
@@ -105,9 +108,9 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
     }
 
     public class Component : Object
@@ -118,7 +121,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
@@ -131,9 +134,10 @@ namespace UnityEngine
             Walk(transform);
             return found.ToArray();
         }
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
                 if (t.gameObject.GetComponent<T>() is T found && found != null) return found;
             return default;
         }
@@ -157,7 +161,7 @@ namespace UnityEngine
             GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(this, null);
     }
 
-    public sealed class Transform : Component
+    public sealed class Transform : Component, System.Collections.IEnumerable
     {
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
@@ -166,6 +170,15 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = new Vector3(1, 1, 1);
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Quaternion localRotation { get => rotation; set => rotation = value; }
+        public Vector3 localEulerAngles { get => eulerAngles; set => eulerAngles = value; }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle) => eulerAngles += new Vector3(xAngle, yAngle, zAngle);
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public Vector3 TransformPoint(Vector3 point) => position + Vector3.Scale(point, lossyScale);
+        public bool IsChildOf(Transform parent) => this == parent || (_parent != null && _parent.IsChildOf(parent));
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
+        public System.Collections.IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -206,6 +219,16 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+        public static Vector2 zero => new Vector2(0, 0);
+        public static Vector2 up => new Vector2(0, 1);
+        public static Vector2 down => new Vector2(0, -1);
+        public float sqrMagnitude => x * x + y * y;
+        public float magnitude => Mathf.Sqrt(sqrMagnitude);
+        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
     }
 
     public struct Vector3
@@ -213,6 +236,13 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z = 0) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0, 0, 0);
+        public static Vector3 one => new Vector3(1, 1, 1);
+        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
+        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+        public override bool Equals(object other) => other is Vector3 v && v == this;
+        public override int GetHashCode() => (x, y, z).GetHashCode();
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     }
@@ -223,6 +253,7 @@ namespace UnityEngine
         public Vector3 eulerAngles;
         public static Quaternion identity => default;
         public static Quaternion Euler(float x, float y, float z) => new Quaternion { eulerAngles = new Vector3(x, y, z) };
+        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion { eulerAngles = a.eulerAngles + b.eulerAngles };
     }
 }
 

@@ -57,6 +57,7 @@ namespace UnityEngine
         public static float Exp(float f) => (float)Math.Exp(f);
         public static float Abs(float f) => Math.Abs(f);
         public static float Max(float a, float b) => Math.Max(a, b);
+        public static int Max(int a, int b) => Math.Max(a, b);
         public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
         public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
         public static float Clamp01(float value) => Math.Clamp(value, 0f, 1f);
@@ -81,6 +82,15 @@ namespace UnityEngine
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }
 
+    public struct Color32
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        public static implicit operator Color32(Color c) =>
+            new Color32((byte)Mathf.RoundToInt(c.r * 255), (byte)Mathf.RoundToInt(c.g * 255), (byte)Mathf.RoundToInt(c.b * 255), (byte)Mathf.RoundToInt(c.a * 255));
+    }
+
     public struct Color
     {
         public float r, g, b, a;
@@ -88,6 +98,10 @@ namespace UnityEngine
         public static Color white => new Color(1, 1, 1);
         public static Color red => new Color(1, 0, 0);
         public static Color clear => new Color(0, 0, 0, 0);
+        public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
+        public static bool operator !=(Color a, Color b) => !(a == b);
+        public override bool Equals(object other) => other is Color c && c == this;
+        public override int GetHashCode() => (r, g, b, a).GetHashCode();
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -95,7 +109,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, LeftShift, LeftControl, LeftAlt }
+    public enum KeyCode { None, Tab, LeftShift, LeftControl, LeftAlt }
 
     public static class Input
     {
@@ -120,6 +134,7 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
+        public int priority { get; set; } = 128;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; }
         public float spatialBlend { get; set; }
@@ -132,8 +147,12 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
+    public class ScriptableObject : Object { }
+
     public class Material : Object
     {
+        public Material() { }
+        public Material(Shader shader) { }
         public Color color { get; set; } = Color.white;
     }
 
@@ -143,10 +162,26 @@ namespace UnityEngine
         public Material material { get; set; } = new Material();
         public Material sharedMaterial { get => material; set => material = value; }
         public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
     }
 
-    public sealed class TrailRenderer : Renderer { }
+    public sealed class TrailRenderer : Renderer { public void Clear() { } }
+    public sealed class ParticleSystemRenderer : Renderer { }
+    public sealed class MeshFilter : Component { }
+    public sealed class Shader : Object { public static Shader Find(string name) => null; }
+
+    public static class ImageConversion
+    {
+        /// <summary>Takes the size from a PNG header; no pixels are decoded.</summary>
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            if (data == null || data.Length < 24 || data[1] != (byte)'P') return false;
+            tex.width = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
+            tex.height = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
+            return true;
+        }
+    }
     public sealed class MeshRenderer : Renderer { }
 
     public sealed class Sprite : Object
@@ -159,8 +194,8 @@ namespace UnityEngine
     public class Texture2D : Object
     {
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public int width { get; }
-        public int height { get; }
+        public int width { get; internal set; }
+        public int height { get; internal set; }
         public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
@@ -191,7 +226,9 @@ namespace UnityEngine
     {
         public RigidbodyType2D bodyType { get; set; }
         public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
-        public Vector2 velocity { get; set; }
+        public Vector2 linearVelocity { get; set; }
+        public float angularVelocity { get; set; }
+        public Vector2 position { get => transform.position; set => transform.position = value; }
         public float gravityScale { get; set; } = 1f;
         public bool simulated { get; set; } = true;
     }
@@ -201,11 +238,34 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
     }
 
+    public sealed class BoxCollider2D : Collider2D
+    {
+        public Vector2 size { get; set; } = new Vector2(1, 1);
+        public Vector2 offset { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+    }
+
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+
     public sealed class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        public struct MainModule { public bool loop; }
+
+        public MainModule main;
+        public bool isEmitting { get; private set; }
+        public int particleCount { get; private set; }
+        public void Play(bool withChildren) { isEmitting = true; particleCount = Math.Max(particleCount, 1); }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            isEmitting = false;
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
+        }
     }
 
     public class RuntimeAnimatorController : Object { }
@@ -221,10 +281,12 @@ namespace UnityEngine
     {
         private AnimatorStateInfo _state;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public bool fireEvents { get; set; } = true;
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
         public static int StringToHash(string name) => name.GetHashCode();
-        public void Play(string stateName, int layer, float normalizedTime) =>
-            _state = new AnimatorStateInfo { shortNameHash = StringToHash(stateName), normalizedTime = normalizedTime };
+        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
+        public void Play(int stateNameHash, int layer, float normalizedTime) =>
+            _state = new AnimatorStateInfo { shortNameHash = stateNameHash, normalizedTime = normalizedTime };
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => _state;
     }
 }
@@ -234,10 +296,53 @@ namespace UnityEngine.Audio
     public sealed class AudioMixerGroup : Object { }
 }
 
+namespace UnityEngine.Rendering
+{
+    public sealed class SortingGroup : Behaviour { }
+}
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+    }
+
+    public sealed class RectTransform : Component
+    {
+        public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta;
+    }
+}
+
 namespace UnityEngine.UI
 {
+    public sealed class CanvasScaler : Behaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; }
+        public float matchWidthOrHeight { get; set; }
+    }
+
+    public sealed class Shadow : Behaviour
+    {
+        public Color effectColor { get; set; }
+        public Vector2 effectDistance { get; set; }
+    }
+
     public sealed class Text : Behaviour
     {
+        private RectTransform _rect;
+        public RectTransform rectTransform => _rect ??= GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
+        public bool supportRichText { get; set; }
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
