@@ -1,7 +1,8 @@
 /*
  * Stand-in for PlayMaker (HutongGames.PlayMaker, PlayMakerFSM, FSMUtility): a plain state machine.
  * An Fsm holds states with transitions; an event or SetState picks the next state through
- * DoTransition, the switch runs through EnterState, and the owner's frame calls UpdateState and
+ * DoTransition, the switch runs through EnterState (a switch asked for while the machine runs waits
+ * for the owner's next frame), and the owner's frame calls UpdateState and
  * LateUpdateState - the methods the plug-in patches. Actions finish or send events of their own.
  */
 using System.Collections.Generic;
@@ -45,7 +46,7 @@ namespace HutongGames.PlayMaker
         public void SendEvent(string eventName)
         {
             FsmTransition transition = ActiveState?.Transitions.FirstOrDefault(t => t.EventName == eventName);
-            if (transition != null && DoTransition(transition)) SwitchPending();
+            if (transition != null && DoTransition(transition) && FsmExecutionStack.ExecutingFsm != this) SwitchPending();
         }
 
         public void SetState(string name)
@@ -75,7 +76,6 @@ namespace HutongGames.PlayMaker
             ActiveState?.OnExit();
             ActiveState = to;
             EnterState(to);
-            SwitchPending();
         }
 
         private void SwitchPending() { if (_switchTo != null) SwitchState(_switchTo); }

@@ -94,7 +94,13 @@ namespace UnityEngine
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public SceneManagement.Scene scene => new SceneManagement.Scene(SceneName);
 
-        public void SetActive(bool value) => _active = value;
+        public void SetActive(bool value)
+        {
+            bool was = activeInHierarchy;
+            _active = value;
+            if (!was && activeInHierarchy)
+                foreach (MonoBehaviour behaviour in GetComponentsInChildren<MonoBehaviour>()) behaviour.Call("OnEnable");
+        }
 
         public Component AddComponent(Type type)
         {
@@ -102,6 +108,7 @@ namespace UnityEngine
             component.gameObject = this;
             Components.Add(component);
             (component as MonoBehaviour)?.Awaken();
+            if (activeInHierarchy) (component as MonoBehaviour)?.Call("OnEnable");
             return component;
         }
 
