@@ -106,7 +106,7 @@ internal static class Program
         if (words[0] == "quit") { _quit = true; return; }
         if (player == null || !player.Play(words))
             Console.WriteLine(player == null ? "commands: quit" :
-                "commands: scene NAME | enemy NAME [hp] | hit NAME [damage] | move X Y | hurt [damage] | strike | tool | status | quit");
+                "commands: scene NAME | enemy NAME [hp] | hit NAME [damage] | move X Y | hurt [damage] | strike [damage] | tool | status | quit");
     }
 }
 
@@ -171,7 +171,8 @@ internal sealed class Player
                 IHitResponder cocoon = UnityEngine.Object.All.OfType<MonoBehaviour>().OfType<IHitResponder>()
                     .FirstOrDefault(r => r.GetType().Name.Contains("Cocoon"));
                 if (cocoon == null) Console.WriteLine("no downed teammate here");
-                else _nail.DoDamage(((Component)cocoon).gameObject, true);
+                _nail.damageDealt = int.TryParse(name, out int strength) ? strength : 1;
+                if (cocoon != null) _nail.DoDamage(((Component)cocoon).gameObject, true);
                 return true;
             case "move" when words.Length == 3 && float.TryParse(words[1], out float x) && float.TryParse(words[2], out float y):
                 _hero.transform.position = new Vector3(x, y);
