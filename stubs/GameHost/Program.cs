@@ -133,7 +133,7 @@ internal sealed class Player
         _nail = attack.AddComponent<DamageEnemies>();
 
         _pin = new GameObject("Tool Straight Pin");
-        UnityEngine.Object.DontDestroyOnLoad(_pin);
+        _pin.SceneName = null; // a prefab asset belongs to no scene
         _pin.SetActive(false);
         _pin.AddComponent<SpriteRenderer>();
         ToolItemManager.Tools.Add(new ToolItem { name = "Straight Pin", Usage = new ToolItem.UsageOptions { ThrowPrefab = _pin } });

@@ -61,7 +61,7 @@ namespace UnityEngine
 
         private static GameObject Clone(GameObject original, Transform parent)
         {
-            var copy = new GameObject(original.name + "(Clone)") { SceneName = original.SceneName };
+            var copy = new GameObject(original.name + "(Clone)") { SceneName = parent == null ? SceneManagement.SceneManager.ActiveName : parent.gameObject.SceneName };
             copy.SetActive(original.activeSelf);
             copy.transform.SetParent(parent);
             copy.transform.localScale = original.transform.localScale;
