@@ -110,4 +110,22 @@ public class ServerTests
         Assert.Empty(Received<EntityStatePacket>(1, PacketId.EntityState));
         Assert.Empty(Received<EntityStatePacket>(3, PacketId.EntityState));
     }
+
+    [Fact]
+    public void StrikeReachesATeammateOnlyWhileCocoonedInTheSameRoom()
+    {
+        Enter(1, "Bone_01");
+        Enter(2, "Bone_01");
+        Enter(3, "Bone_02");
+        var strike = new CocoonHitPacket { TargetPlayerId = 2, Damage = 5 };
+        _server.HandleCocoonHit(1, strike);
+        Assert.Empty(Received<CocoonHitPacket>(2, PacketId.CocoonHit));
+
+        _server.HandleCocoonState(2, new CocoonStatePacket { Status = CocoonStatus.Cocooned, Seq = 1 });
+        _server.HandleCocoonHit(3, strike);
+        _server.HandleCocoonHit(1, strike);
+        var hit = Assert.Single(Received<CocoonHitPacket>(2, PacketId.CocoonHit));
+        Assert.Equal((1, 5), (hit.AttackerId, hit.Damage));
+        Assert.Contains(Received<CocoonStatePacket>(1, PacketId.CocoonState), p => p.PlayerId == 2 && p.Status == CocoonStatus.Cocooned);
+    }
 }
