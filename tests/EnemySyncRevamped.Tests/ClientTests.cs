@@ -149,4 +149,30 @@ public class ClientTests
         Assert.Equal(ushort.MaxValue, boss.TargetId);
         Assert.Contains(host.Sent, s => s.Packet is ReleasePacket { GroupId: 7, HandOver: true });
     }
+
+    [Fact]
+    public void OwnerSendsEnemyHpAndPuppetTakesOnlyTheNewest()
+    {
+        var (owner, ownerHost) = Welcomed(1);
+        var (puppet, _) = Welcomed(2);
+        var ownerBody = new Body();
+        var puppetBody = new Body();
+        EnemyCore crawler = owner.CreateEnemy(7, "Bone_01/Crawler", ownerBody, null, isLarge: false);
+        puppet.CreateEnemy(7, "Bone_01/Crawler", puppetBody, null, isLarge: false);
+        owner.OnOwner(new EntityOwnerPacket { GroupId = 7, OwnerId = 1, Epoch = 1 });
+        puppet.OnOwner(new EntityOwnerPacket { GroupId = 7, OwnerId = 1, Epoch = 1 });
+
+        List<EntityHpPacket> HpSent(int hp)
+        {
+            ownerBody.Hp = hp;
+            ownerHost.Now += 1;
+            crawler.Update();
+            return ownerHost.Sent.Select(s => s.Packet).OfType<EntityHpPacket>().ToList();
+        }
+        EntityHpPacket first = Assert.Single(HpSent(7));
+        EntityHpPacket second = HpSent(4).Last();
+        puppet.OnHp(second);
+        puppet.OnHp(first);
+        Assert.Equal(4, puppetBody.Hp);
+    }
 }
