@@ -170,9 +170,9 @@ internal sealed class Player
             case "strike":
                 IHitResponder cocoon = UnityEngine.Object.All.OfType<MonoBehaviour>().OfType<IHitResponder>()
                     .FirstOrDefault(r => r.GetType().Name.Contains("Cocoon"));
-                if (cocoon == null) Console.WriteLine("no downed teammate here");
+                if (cocoon == null) { Console.WriteLine("no downed teammate here"); return true; }
                 _nail.damageDealt = int.TryParse(name, out int strength) ? strength : 1;
-                if (cocoon != null) _nail.DoDamage(((Component)cocoon).gameObject, true);
+                _nail.DoDamage(((Component)cocoon).gameObject, true);
                 return true;
             case "move" when words.Length == 3 && float.TryParse(words[1], out float x) && float.TryParse(words[2], out float y):
                 _hero.transform.position = new Vector3(x, y);
@@ -261,11 +261,12 @@ internal sealed class Link
     }
 
     /// <summary>Reads an add-on packet back and hands each instance to the handler for its id.</summary>
-    public static void Dispatch(Packet packet, Func<ushort, IPacketData> instantiate, Dictionary<ushort, Action<IPacketData>> handlers)
+    public static void Dispatch(Packet packet, Func<ushort, IPacketData> instantiate, Func<ushort, Action<IPacketData>> handlerFor)
     {
         ushort id = packet.ReadUShort();
         IPacketData data = instantiate(id);
-        if (data == null || !handlers.TryGetValue(id, out Action<IPacketData> handler)) return;
+        Action<IPacketData> handler = handlerFor(id);
+        if (data == null || handler == null) return;
         data.ReadData(packet);
         var instances = data.GetType().GetProperty("DataInstances")?.GetValue(data) as IEnumerable<IPacketData>;
         foreach (IPacketData instance in instances?.ToArray() ?? new[] { data }) handler(instance);
@@ -286,7 +287,6 @@ internal sealed class Server : IServerApi, IServerManager, INetServer
     private sealed class Addon<TPacketId> : IServerAddonNetworkSender<TPacketId>, IServerAddonNetworkReceiver<TPacketId> where TPacketId : Enum
     {
         public Server Server;
-        public Func<TPacketId, IPacketData> Instantiate;
 
         public void SendCollectionData<TPacketData>(TPacketId packetId, TPacketData packetData, ushort playerId) where TPacketData : IPacketData, new()
         {
@@ -360,7 +360,7 @@ internal sealed class Server : IServerApi, IServerManager, INetServer
                 Broadcast(player, Client.Position, p => { p.Write(player.Id); p.Write(player.Position.X); p.Write(player.Position.Y); });
                 break;
             case Client.AddonData:
-                Link.Dispatch(packet, _instantiate, _handlers.ToDictionary(h => h.Key, h => (Action<IPacketData>)(d => h.Value(player.Id, d))));
+                Link.Dispatch(packet, _instantiate, id => _handlers.TryGetValue(id, out var handler) ? d => handler(player.Id, d) : null);
                 break;
         }
     }
@@ -480,7 +480,7 @@ internal sealed class Client : IClientApi, IClientManager, INetClient, IServerSe
                     moved.PlayerObject.transform.position = new Vector3(packet.ReadFloat(), packet.ReadFloat());
                 break;
             case AddonData:
-                Link.Dispatch(packet, _instantiate, _handlers);
+                Link.Dispatch(packet, _instantiate, _handlers.GetValueOrDefault);
                 break;
             case Gone:
                 if (_players.Remove(packet.ReadUShort(), out Remote gone))
