@@ -1,7 +1,7 @@
 /*
  * Stand-in for BepInEx, the plug-in loader: the plug-in base class with its Logger and Config, the
  * plug-in attributes, a config file whose entries keep their default unless a plain `key = value`
- * line in the file sets them, and a log source that writes to the console.
+ * line in the file sets them to a value that parses, and a log source that writes to the console.
  */
 using System;
 using System.Collections.Generic;
@@ -46,6 +46,7 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigFile
     {
+        private static readonly Logging.ManualLogSource Log = new Logging.ManualLogSource("BepInEx");
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
         public ConfigFile(string path)
@@ -62,7 +63,10 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T> { Value = defaultValue };
             if (_values.TryGetValue(key, out string text))
-                entry.Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text);
+            {
+                try { entry.Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); }
+                catch (Exception error) { Log.LogWarning($"Setting [{section}] {key} = \"{text}\" does not parse and keeps its default: {error.Message}"); }
+            }
             return entry;
         }
     }

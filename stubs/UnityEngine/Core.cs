@@ -34,19 +34,31 @@ namespace UnityEngine
             if (target is GameObject go)
             {
                 foreach (Transform child in go.transform.Children.ToArray()) DestroyImmediate(child.gameObject);
+                Ending(go.GetComponents<MonoBehaviour>());
                 go.transform.SetParent(null);
-                foreach (Component c in go.Components.ToArray()) DestroyImmediate(c);
+                foreach (Component c in go.Components) { c.Destroyed = true; All.Remove(c); }
             }
-            else if (target is Component component) component.gameObject.Components.Remove(component);
+            else if (target is Component component)
+            {
+                if (component is MonoBehaviour behaviour) Ending(new[] { behaviour });
+                component.gameObject.Components.Remove(component);
+            }
             target.Destroyed = true;
             All.Remove(target);
+        }
+
+        /// <summary>As in Unity: OnDisable on those that were active and enabled, then OnDestroy on each.</summary>
+        private static void Ending(MonoBehaviour[] behaviours)
+        {
+            foreach (MonoBehaviour b in behaviours) if (b.enabled && b.gameObject.activeInHierarchy) b.Call("OnDisable");
+            foreach (MonoBehaviour b in behaviours) b.Call("OnDestroy");
         }
 
         public static void DontDestroyOnLoad(Object target) { if (target is GameObject go) go.SceneName = "DontDestroyOnLoad"; }
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            GameObject copy = Clone(original, null);
+            GameObject copy = Clone(original, null, original.name + "(Clone)");
             copy.transform.position = position;
             copy.transform.rotation = rotation;
             return copy;
@@ -54,20 +66,21 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
-            GameObject copy = Clone(original, parent);
-            copy.transform.localPosition = original.transform.localPosition;
-            return copy;
+            return Clone(original, parent, original.name + "(Clone)");
         }
 
-        private static GameObject Clone(GameObject original, Transform parent)
+        /// <summary>Only the copied root is renamed; children keep their names and local pose.</summary>
+        private static GameObject Clone(GameObject original, Transform parent, string name)
         {
-            var copy = new GameObject(original.name + "(Clone)") { SceneName = parent == null ? SceneManagement.SceneManager.ActiveName : parent.gameObject.SceneName };
+            var copy = new GameObject(name) { SceneName = parent == null ? SceneManagement.SceneManager.ActiveName : parent.gameObject.SceneName };
             copy.SetActive(original.activeSelf);
-            copy.transform.SetParent(parent);
+            copy.transform.SetParent(parent, false);
+            copy.transform.localPosition = original.transform.localPosition;
+            copy.transform.localRotation = original.transform.localRotation;
             copy.transform.localScale = original.transform.localScale;
             foreach (Component c in original.Components)
                 if (!(c is Transform)) copy.AddComponent(c.GetType());
-            foreach (Transform child in original.transform.Children) Clone(child.gameObject, copy.transform);
+            foreach (Transform child in original.transform.Children) Clone(child.gameObject, copy.transform, child.name);
             return copy;
         }
     }
@@ -97,9 +110,12 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             bool was = activeInHierarchy;
+            MonoBehaviour[] live = GetComponentsInChildren<MonoBehaviour>();
             _active = value;
             if (!was && activeInHierarchy)
                 foreach (MonoBehaviour behaviour in GetComponentsInChildren<MonoBehaviour>()) behaviour.Call("OnEnable");
+            if (was && !activeInHierarchy)
+                foreach (MonoBehaviour behaviour in live) if (behaviour.enabled) behaviour.Call("OnDisable");
         }
 
         public Component AddComponent(Type type)
@@ -285,7 +301,7 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => (name ?? "").GetHashCode();
     }
 
-    /// <summary>The host loads one scene at a time: the old one unloads with its objects, the new one becomes active.</summary>
+    /// <summary>The host loads one scene at a time: the new one loads and becomes active, then the old one unloads with its objects.</summary>
     public static class SceneManager
     {
         internal static string ActiveName = "";
@@ -303,15 +319,15 @@ namespace UnityEngine.SceneManagement
         internal static void Load(string name)
         {
             Scene old = GetActiveScene();
-            if (Loaded.Remove(ActiveName))
-            {
-                foreach (GameObject go in old.GetRootGameObjects()) Object.DestroyImmediate(go);
-                sceneUnloaded?.Invoke(old);
-            }
             ActiveName = name;
             Loaded.Add(name);
             activeSceneChanged?.Invoke(old, GetActiveScene());
             sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
+            if (Loaded.Remove(old.name))
+            {
+                foreach (GameObject go in old.GetRootGameObjects()) Object.DestroyImmediate(go);
+                sceneUnloaded?.Invoke(old);
+            }
         }
     }
 }
