@@ -106,7 +106,7 @@ internal static class Program
         if (words[0] == "quit") { _quit = true; return; }
         if (player == null || !player.Play(words))
             Console.WriteLine(player == null ? "commands: quit" :
-                "commands: scene NAME | enemy NAME [hp] | hit NAME [damage] | move X Y | hurt [damage] | strike [damage] | tool | status | quit");
+                "commands: scene NAME | enemy NAME [hp] | event NAME EVENT | push NAME X Y | hit NAME [damage] | move X Y | hurt [damage] | strike [damage] | hold [off] | tool | status | quit");
     }
 }
 
@@ -116,18 +116,20 @@ internal sealed class Player
     private readonly HeroController _hero;
     private readonly DamageEnemies _nail;
     private readonly GameObject _pin;
+    private readonly InputHandler _input;
 
     public Player(string name)
     {
         var managers = new GameObject("_GameManager");
         UnityEngine.Object.DontDestroyOnLoad(managers);
         managers.AddComponent<GameManager>();
-        managers.AddComponent<InputHandler>();
+        _input = managers.AddComponent<InputHandler>();
 
         var hero = new GameObject("Hero_Hornet");
         UnityEngine.Object.DontDestroyOnLoad(hero);
         hero.AddComponent<Rigidbody2D>();
         _hero = hero.AddComponent<HeroController>();
+        Client.NameTag(hero, name);
         var attack = new GameObject("Attacks");
         attack.transform.SetParent(hero.transform);
         _nail = attack.AddComponent<DamageEnemies>();
@@ -159,9 +161,19 @@ internal sealed class Player
                 enemy.AddComponent<Recoil>();
                 PlayMakerFSM fsm = enemy.AddComponent<PlayMakerFSM>();
                 fsm.FsmName = "Control";
-                fsm.Fsm.AddState("Idle").AddTransition("FINISHED", "Walk");
-                fsm.Fsm.AddState("Walk").AddTransition("FINISHED", "Idle");
+                fsm.Fsm.AddState("Idle").AddTransition("WALK", "Walk");
+                fsm.Fsm.AddState("Walk").AddTransition("IDLE", "Idle");
                 enemy.SetActive(true);
+                return true;
+            case "event" when words.Length == 3:
+                PlayMakerFSM ai = Find(name)?.GetComponent<PlayMakerFSM>();
+                if (ai == null) Console.WriteLine($"no enemy {name} here");
+                else ai.SendEvent(words[2]);
+                return true;
+            case "push" when words.Length == 4 && float.TryParse(words[2], out float px) && float.TryParse(words[3], out float py):
+                GameObject pushed = Find(name);
+                if (pushed == null) Console.WriteLine($"no enemy {name} here");
+                else pushed.transform.position = new Vector3(px, py);
                 return true;
             case "hit" when name != null:
                 _nail.damageDealt = number > 0 ? number : 1;
@@ -179,9 +191,12 @@ internal sealed class Player
                 Client.Instance.Send(Client.Position, w => { w.Write(x); w.Write(y); });
                 return true;
             case "hurt":
-                int damage = int.TryParse(name, out int d) ? d : 1;
+                int damage = int.TryParse(name, out int d) && d > 0 ? d : 1;
                 _hero.TakeDamage(Find("hazard") ?? _hero.gameObject, GlobalEnums.CollisionSide.other, damage,
                     GlobalEnums.HazardType.NONE, GlobalEnums.DamagePropertyFlags.None);
+                return true;
+            case "hold":
+                _input.inputActions.QuickMap.IsPressed = name != "off";
                 return true;
             case "tool":
                 ObjectPool.Spawn(_pin, null, _hero.transform.position, Quaternion.identity, false).SetActive(true);
@@ -206,8 +221,10 @@ internal sealed class Player
             SyncedEnemy synced = EnemyRegistry.Get(hm);
             Console.WriteLine($"  enemy {hm.name}: hp {hm.hp}{(hm.GetIsDead() ? " dead" : "")}, "
                 + $"{(synced == null ? "not synced" : synced.Core.EffectiveRole.ToString().ToLowerInvariant())}, "
-                + $"state {hm.GetComponent<PlayMakerFSM>()?.ActiveStateName}");
+                + $"state {hm.GetComponent<PlayMakerFSM>()?.ActiveStateName} at {hm.transform.position.x},{hm.transform.position.y}");
         }
+        foreach (TMPro.TextMeshPro tag in UnityEngine.Object.All.OfType<TMPro.TextMeshPro>())
+            Console.WriteLine($"  player {tag.text}: nametag {(tag.color == Color.red ? "red" : "white")}");
         Console.WriteLine($"  cocooned teammates {RemoteCocoons.Count}");
         foreach (GameObject copy in UnityEngine.Object.All.OfType<GameObject>().Where(g => g.name.Contains("Straight Pin") && g != _pin && g.activeInHierarchy))
             Console.WriteLine($"  tool {copy.name} at {copy.transform.position.x},{copy.transform.position.y}");
@@ -451,6 +468,19 @@ internal sealed class Client : IClientApi, IClientManager, INetClient, IServerSe
 
     public void Send(byte kind, Action<Packet> write) => _link?.Send(kind, write);
 
+    /// <summary>SSMP's name tag above a player: a "Username" child with the player's name.</summary>
+    public static void NameTag(GameObject player, string name)
+    {
+        Transform tag = player.transform.Find("Username");
+        if (tag == null)
+        {
+            tag = new GameObject("Username").transform;
+            tag.SetParent(player.transform);
+            tag.gameObject.AddComponent<TMPro.TextMeshPro>();
+        }
+        tag.GetComponent<TMPro.TextMeshPro>().text = name;
+    }
+
     private void Received(byte kind, Packet packet)
     {
         switch (kind)
@@ -471,6 +501,7 @@ internal sealed class Client : IClientApi, IClientManager, INetClient, IServerSe
                 }
                 bool was = player.IsInLocalScene;
                 player.Name = packet.ReadString();
+                NameTag(player.PlayerObject, player.Name);
                 player.Scene = packet.ReadString();
                 if (!was && player.IsInLocalScene) PlayerEnterSceneEvent?.Invoke(player);
                 if (was && !player.IsInLocalScene) PlayerLeaveSceneEvent?.Invoke(player);
