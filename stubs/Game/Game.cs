@@ -15,10 +15,10 @@ namespace GlobalEnums
     [Flags] public enum DamagePropertyFlags { None = 0, SteelSoul = 1, StrongDamage = 2 }
     public enum CollisionSide { top, left, right, bottom, other }
     public enum DamageMode { FULL_DAMAGE, HAZARD_ONLY, NO_DAMAGE }
-    public enum GameState { INACTIVE, MAIN_MENU, LOADING, ENTERING_LEVEL, PLAYING, PAUSED, EXITING_LEVEL, CUTSCENE }
+    public enum GameState { PLAYING }
 }
 
-public enum AttackTypes { Nail, Generic, Spell, Acid, Splatter, RuinsWater, SharpShadow, NailBeam, Hazard, Heavy, Spikes, Fire, Lightning, Coal, Explosion }
+public enum AttackTypes { Nail, Generic, SharpShadow, NailBeam, Hazard, Heavy, Spikes }
 
 public enum NailElements { None, Fire, Poison }
 
@@ -117,7 +117,6 @@ public class HealthManager : MonoBehaviour, IHitResponder, ITagDamageTakerOwner
     public BlackThreadState blackThreadState;
     public IHitEffectReciever hitEffectReceiver;
     public TagDamageTaker tagDamageTaker;
-    public int hitsTaken;
     public float damageScale = 1f;
 
     public HitInstance ApplyDamageScaling(HitInstance hitInstance)
@@ -128,8 +127,6 @@ public class HealthManager : MonoBehaviour, IHitResponder, ITagDamageTakerOwner
 
     public bool IsBlockingByDirection(int cardinalDirection, AttackTypes attackType, SpecialTypes specialType = SpecialTypes.None) => false;
     public bool IsImmuneTo(HitInstance hitInstance) => hitInstance.AttackType == AttackTypes.Nail && immuneToNailAttacks;
-
-    public event Action OnDeath;
 
     public bool GetIsDead() => isDead;
 
@@ -142,7 +139,6 @@ public class HealthManager : MonoBehaviour, IHitResponder, ITagDamageTakerOwner
     public void TakeDamage(HitInstance hitInstance)
     {
         if (isDead || IsImmuneTo(hitInstance)) return;
-        hitsTaken++;
         hitEffectReceiver?.ReceiveHitEffect(hitInstance);
         hitInstance = ApplyDamageScaling(hitInstance);
         hp -= Mathf.RoundToInt(hitInstance.DamageDealt * (hitInstance.Multiplier == 0 ? 1f : hitInstance.Multiplier));
@@ -155,7 +151,6 @@ public class HealthManager : MonoBehaviour, IHitResponder, ITagDamageTakerOwner
         if (isDead) return;
         isDead = true;
         hp = 0;
-        OnDeath?.Invoke();
         gameObject.SetActive(false);
     }
 
@@ -245,11 +240,9 @@ public class DamageEnemies : MonoBehaviour
 
 public class Recoil : MonoBehaviour
 {
-    public bool IsRecoiling { get; private set; }
-
-    public void RecoilByDirection(int attackDirection, float attackMagnitude) => IsRecoiling = true;
-    public void RecoilByDamage(HitInstance damageInstance) => IsRecoiling = true;
-    public void RecoilDirectly(int attackDirection) => IsRecoiling = true;
+    public void RecoilByDirection(int attackDirection, float attackMagnitude) { }
+    public void RecoilByDamage(HitInstance damageInstance) { }
+    public void RecoilDirectly(int attackDirection) { }
 }
 
 public class HeroControllerStates
@@ -272,10 +265,6 @@ public class HeroController : MonoBehaviour
     public float parryInvulnTimer;
     public double lastHazardRespawnTime = -10;
     public GlobalEnums.DamageMode damageMode;
-    public bool isMaggoted;
-    public bool silkRegenBlocked;
-    public int roarLocks;
-    public int inputBlockers;
 
     public HeroController() { instance = this; }
 
@@ -295,12 +284,12 @@ public class HeroController : MonoBehaviour
     public void StartAnimationControl() { }
     public void SetHeroParent(Transform newParent) => transform.SetParent(newParent);
     public void AffectedByGravity(bool gravityApplies) { Rigidbody2D body = GetComponent<Rigidbody2D>(); if (body != null) body.gravityScale = gravityApplies ? 1f : 0f; }
-    public void AddInputBlocker(object blocker) => inputBlockers++;
-    public void StartRoarLock() => roarLocks++;
-    public void StartRoarLockNoRecoil() => roarLocks++;
+    public void AddInputBlocker(object blocker) { }
+    public void StartRoarLock() { }
+    public void StartRoarLockNoRecoil() { }
     public void ShoveOff() { }
-    public void SetSilkRegenBlocked(bool isBlocked) => silkRegenBlocked = isBlocked;
-    public void SetIsMaggoted(bool value) => isMaggoted = value;
+    public void SetSilkRegenBlocked(bool isBlocked) { }
+    public void SetIsMaggoted(bool value) { }
     public void SetDamageMode(GlobalEnums.DamageMode newDamageMode) => damageMode = newDamageMode;
     public bool WillDoBellBindHit() => WillDoBellBindHit(false);
     public bool WillDoBellBindHit(bool sendEvent) => false;
@@ -350,7 +339,6 @@ public class PlayerData
 
     public void TakeHealth(int amount) => health = Math.Max(0, health - amount);
     public Vector3 GetVector3(string vector3Name) => vectors.TryGetValue(vector3Name, out Vector3 value) ? value : Vector3.zero;
-    public void SetVector3(string vector3Name, Vector3 value) => vectors[vector3Name] = value;
 }
 
 public class GameManager : MonoBehaviour
@@ -392,26 +380,14 @@ public class ObjectPool : MonoBehaviour
 
 public class BounceBalloon : MonoBehaviour, IHitResponder
 {
-    public int bounces;
-
-    public IHitResponder.HitResponse Hit(HitInstance damageInstance)
-    {
-        if (damageInstance.AttackType == AttackTypes.Nail) bounces++;
-        return IHitResponder.Response.GenericHit;
-    }
+    public IHitResponder.HitResponse Hit(HitInstance damageInstance) => IHitResponder.Response.GenericHit;
 }
 
 public class BouncePod : MonoBehaviour, IHitResponder
 {
     public bool isHarpoonHooked;
-    public int bounces;
-
-    public IHitResponder.HitResponse Hit(HitInstance damageInstance)
-    {
-        if (damageInstance.AttackType != AttackTypes.Nail) return IHitResponder.Response.None;
-        bounces++;
-        return IHitResponder.Response.GenericHit;
-    }
+    public IHitResponder.HitResponse Hit(HitInstance damageInstance) =>
+        damageInstance.AttackType == AttackTypes.Nail ? IHitResponder.Response.GenericHit : IHitResponder.Response.None;
 }
 
 public class MazeController : MonoBehaviour
@@ -499,10 +475,9 @@ public class tk2dSpriteAnimator : MonoBehaviour
     public bool playAutomatically = true;
     public bool playAutomaticallyOnEnable;
     public tk2dSpriteAnimationClip CurrentClip { get; private set; }
-    public int CurrentFrame { get; private set; }
 
-    public void Play(tk2dSpriteAnimationClip clip) { CurrentClip = clip; CurrentFrame = 0; }
-    public void PlayFromFrame(int frame) => CurrentFrame = frame;
+    public void Play(tk2dSpriteAnimationClip clip) => CurrentClip = clip;
+    public void PlayFromFrame(int frame) { }
 }
 
 public class CustomSceneManager : MonoBehaviour

@@ -439,7 +439,6 @@ internal sealed class Client : IClientApi, IClientManager, INetClient, IServerSe
     public bool IsConnected { get; private set; }
     public event Action ConnectEvent;
     public event Action DisconnectEvent;
-    public event Action<IClientPlayer> PlayerEnterSceneEvent;
     public event Action<IClientPlayer> PlayerLeaveSceneEvent;
     public event Action<IClientPlayer> PlayerDisconnectEvent;
 
@@ -503,7 +502,6 @@ internal sealed class Client : IClientApi, IClientManager, INetClient, IServerSe
                 player.Name = packet.ReadString();
                 NameTag(player.PlayerObject, player.Name);
                 player.Scene = packet.ReadString();
-                if (!was && player.IsInLocalScene) PlayerEnterSceneEvent?.Invoke(player);
                 if (was && !player.IsInLocalScene) PlayerLeaveSceneEvent?.Invoke(player);
                 break;
             case Position:

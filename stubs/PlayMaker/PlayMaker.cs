@@ -59,7 +59,6 @@ namespace HutongGames.PlayMaker
             ownerDefault == null ? null : ownerDefault.OwnerOption == OwnerDefaultOption.UseOwner ? GameObject : ownerDefault.GameObject.Value;
 
         public void Update() { if (ActiveState != null) UpdateState(ActiveState); SwitchPending(); }
-        public void FixedUpdate() { if (ActiveState != null) FixedUpdateState(ActiveState); SwitchPending(); }
         public void LateUpdate() { if (ActiveState != null) LateUpdateState(ActiveState); SwitchPending(); }
 
         private bool DoTransition(FsmTransition transition)
@@ -127,11 +126,7 @@ namespace HutongGames.PlayMaker
             get
             {
                 var data = new ActionData();
-                foreach (FsmStateAction action in Actions)
-                {
-                    data.ActionNames.Add(action.GetType().FullName);
-                    if (action is Actions.SendMessage send) data.functionCallParams.Add(send.functionCall);
-                }
+                foreach (FsmStateAction action in Actions) data.ActionNames.Add(action.GetType().FullName);
                 return data;
             }
         }
@@ -147,7 +142,7 @@ namespace HutongGames.PlayMaker
         internal void OnEnter()
         {
             finished = false;
-            foreach (FsmStateAction action in Actions) { action.Fsm = Fsm; action.State = this; action.Finished = false; }
+            foreach (FsmStateAction action in Actions) { action.Fsm = Fsm; action.Finished = false; }
             ActivateActions(0);
         }
 
@@ -187,7 +182,6 @@ namespace HutongGames.PlayMaker
     public abstract class FsmStateAction
     {
         public Fsm Fsm { get; internal set; }
-        public FsmState State { get; internal set; }
         public GameObject Owner => Fsm?.GameObject;
         public bool Finished { get; set; }
 
@@ -229,73 +223,11 @@ namespace HutongGames.PlayMaker
 
 namespace HutongGames.PlayMaker.Actions
 {
-    /// <summary>Calls the named method on the owner's behaviours.</summary>
-    public class SendMessage : FsmStateAction
-    {
-        public FunctionCall functionCall = new FunctionCall();
-
-        public override void OnEnter()
-        {
-            foreach (MonoBehaviour behaviour in Owner.GetComponents<MonoBehaviour>()) behaviour.Call(functionCall.FunctionName);
-            Finish();
-        }
-    }
-
-    /// <summary>Moves the target to a position.</summary>
-    public class SetPosition : FsmStateAction
-    {
-        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
-        public Vector3 vector;
-
-        public override void OnEnter()
-        {
-            GameObject target = Fsm.GetOwnerDefaultTarget(gameObject);
-            if (target != null) target.transform.position = vector;
-            Finish();
-        }
-    }
-
-    /// <summary>Turns the target's renderer on or off.</summary>
-    public class SetMeshRenderer : FsmStateAction
-    {
-        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
-        public FsmBool active = new FsmBool();
-
-        public override void OnEnter()
-        {
-            Renderer renderer = Fsm.GetOwnerDefaultTarget(gameObject)?.GetComponent<Renderer>();
-            if (renderer != null) renderer.enabled = active.Value;
-            Finish();
-        }
-    }
-
-    /// <summary>Turns the target's collider on or off.</summary>
-    public class SetCollider : FsmStateAction
-    {
-        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
-        public FsmBool active = new FsmBool();
-
-        public override void OnEnter()
-        {
-            Collider2D collider = Fsm.GetOwnerDefaultTarget(gameObject)?.GetComponent<Collider2D>();
-            if (collider != null) collider.enabled = active.Value;
-            Finish();
-        }
-    }
-
-    /// <summary>Makes the target's body kinematic or dynamic.</summary>
-    public class SetIsKinematic2d : FsmStateAction
-    {
-        public FsmOwnerDefault gameObject = new FsmOwnerDefault();
-        public FsmBool isKinematic = new FsmBool();
-
-        public override void OnEnter()
-        {
-            Rigidbody2D body = Fsm.GetOwnerDefaultTarget(gameObject)?.GetComponent<Rigidbody2D>();
-            if (body != null) body.isKinematic = isKinematic.Value;
-            Finish();
-        }
-    }
+    // Actions that move the target or turn its parts on or off; here they name their target and finish.
+    public class SetPosition : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); }
+    public class SetMeshRenderer : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); public FsmBool active = new FsmBool(); }
+    public class SetCollider : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); public FsmBool active = new FsmBool(); }
+    public class SetIsKinematic2d : FsmStateAction { public FsmOwnerDefault gameObject = new FsmOwnerDefault(); public FsmBool isKinematic = new FsmBool(); }
 
     public class SetMeshRendererEveryFrame : SetMeshRenderer { }
 
@@ -363,7 +295,6 @@ public class PlayMakerFSM : MonoBehaviour
     public PlayMakerFSM() { Fsm.Owner = this; }
 
     public void SendEvent(string eventName) => Fsm.SendEvent(eventName);
-    public void SetState(string stateName) => Fsm.SetState(stateName);
 
     private void Start() => Fsm.Start();
     private void Update() => Fsm.Update();

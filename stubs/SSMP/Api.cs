@@ -45,7 +45,6 @@ namespace SSMP.Api.Client
         IServerSettings ServerSettings { get; }
         event Action ConnectEvent;
         event Action DisconnectEvent;
-        event Action<IClientPlayer> PlayerEnterSceneEvent;
         event Action<IClientPlayer> PlayerLeaveSceneEvent;
         event Action<IClientPlayer> PlayerDisconnectEvent;
     }

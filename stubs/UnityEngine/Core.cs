@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object a, Object b) => ReferenceEquals(a, null) || a.Destroyed ? ReferenceEquals(b, null) || b.Destroyed : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && this == null;
         public override int GetHashCode() => base.GetHashCode();
 
@@ -101,7 +100,6 @@ namespace UnityEngine
         public GameObject(string name) { this.name = name; AddComponent(typeof(Transform)); }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -133,7 +131,6 @@ namespace UnityEngine
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
     }
 
     public class Component : Object

@@ -17,7 +17,6 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => time;
         public static float unscaledDeltaTime => deltaTime;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Tick(float delta) { frameCount++; deltaTime = delta; time += delta; }
     }
@@ -50,7 +49,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
@@ -109,7 +107,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, Tab, LeftShift, LeftControl, LeftAlt }
+    public enum KeyCode { Tab }
 
     public static class Input
     {
@@ -119,12 +117,7 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0 : samples / (float)frequency;
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name };
 
         public bool SetData(float[] data, int offsetSamples) => true;
     }
@@ -135,7 +128,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public int priority { get; set; } = 128;
-        public bool loop { get; set; }
         public bool playOnAwake { get; set; }
         public float spatialBlend { get; set; }
         public bool isPlaying { get; private set; }
@@ -153,7 +145,6 @@ namespace UnityEngine
     {
         public Material() { }
         public Material(Shader shader) { }
-        public Color color { get; set; } = Color.white;
     }
 
     public class Renderer : Component
@@ -163,7 +154,6 @@ namespace UnityEngine
         public Material sharedMaterial { get => material; set => material = value; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
     }
 
     public sealed class TrailRenderer : Renderer { public void Clear() { } }
@@ -210,7 +200,6 @@ namespace UnityEngine
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
     }
 
     public sealed class Font : Object
@@ -218,7 +207,7 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { LowerCenter, LowerRight }
 
     public enum RigidbodyType2D { Dynamic, Kinematic, Static }
 
@@ -230,7 +219,6 @@ namespace UnityEngine
         public float angularVelocity { get; set; }
         public Vector2 position { get => transform.position; set => transform.position = value; }
         public float gravityScale { get; set; } = 1f;
-        public bool simulated { get; set; } = true;
     }
 
     public class Collider2D : Behaviour
@@ -241,7 +229,6 @@ namespace UnityEngine
     public sealed class BoxCollider2D : Collider2D
     {
         public Vector2 size { get; set; } = new Vector2(1, 1);
-        public Vector2 offset { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -273,8 +260,6 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int shortNameHash;
-        public float normalizedTime;
-        public bool IsName(string name) => shortNameHash == Animator.StringToHash(name);
     }
 
     public sealed class Animator : Behaviour
@@ -283,10 +268,7 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool fireEvents { get; set; } = true;
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
-        public static int StringToHash(string name) => name.GetHashCode();
-        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
-        public void Play(int stateNameHash, int layer, float normalizedTime) =>
-            _state = new AnimatorStateInfo { shortNameHash = stateNameHash, normalizedTime = normalizedTime };
+        public void Play(int stateNameHash, int layer, float normalizedTime) => _state = new AnimatorStateInfo { shortNameHash = stateNameHash };
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => _state;
     }
 }

@@ -24,7 +24,7 @@ public class ClientTests
         public CocoonStatus GetPlayerStatus(ushort player) => CocoonStatus.Standing;
         public void Send<T>(PacketId id, T packet) where T : IPacketData, new() => Sent.Add((id, packet));
         public IGameRandom GameRandom => this;
-        public ISpawnedEnemy? CreateSpawn(uint prefabHash, float x, float y) => null;
+        public ISpawnedEnemy CreateSpawn(uint prefabHash, float x, float y) => null;
         public IToolCopy CreateToolCopy(ushort player, uint prefab, bool poisoned) { var copy = new Copy(); Copies.Add((player, copy)); return copy; }
         public void PlayToolSound(ToolSoundPacket sound) { }
         public IVisitor Visitor => this;
@@ -32,7 +32,7 @@ public class ClientTests
         public void OnStopOwning(EnemyCore root) { }
         public void Log(string message) { }
         public void Verbose(string message) { }
-        public object Capture() => null!;
+        public object Capture() => null;
         public void Restore(object state) { }
         public void Seed(uint seed) { }
         public bool Possible => false;
@@ -111,7 +111,7 @@ public class ClientTests
         var (other, _) = Welcomed(3, luck: 7);
         var picker = new object();
         int[] Draws(EnemySyncClient client) =>
-            Enumerable.Range(0, 3).Select(_ => client.SceneLuck.For(picker, "Bone_01", "Spawner")!.Next(1000)).ToArray();
+            Enumerable.Range(0, 3).Select(_ => client.SceneLuck.For(picker, "Bone_01", "Spawner").Next(1000)).ToArray();
 
         int[] first = Draws(a);
         Assert.Equal(first, Draws(b));

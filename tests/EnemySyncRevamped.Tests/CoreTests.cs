@@ -15,7 +15,8 @@ public class CoreTests
         var sent = new List<string>();
         // Fill the burst so that what follows waits in line.
         queue.Add(new EntityStatePacket { EntityId = 9 }, () => sent.Add("first"));
-        while (queue.IsEmpty) queue.Add(new WelcomePacket(), () => { });
+        for (int turn = 0; turn < PacedQueue.Burst && queue.IsEmpty; turn++) queue.Add(new WelcomePacket(), () => { });
+        Assert.False(queue.IsEmpty);
         queue.Add(new EntityStatePacket { EntityId = 1, X = 1 }, () => sent.Add("state 1 old"));
         queue.Add(new EntityStatePacket { EntityId = 2 }, () => sent.Add("state 2"));
         queue.Add(new EntityStatePacket { EntityId = 1, X = 2 }, () => sent.Add("state 1 new"));
