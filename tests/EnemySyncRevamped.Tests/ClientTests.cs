@@ -15,6 +15,8 @@ public class ClientTests
     {
         public readonly List<(PacketId Id, IPacketData Packet)> Sent = new();
         public readonly List<(ushort Player, Copy Copy)> Copies = new();
+        public readonly List<string> Logs = new();
+        public EnemySyncClient Client;
         public double Now { get; set; } = 1;
         public bool IsConnected => true;
         public int RemotePlayersInRoom => 1;
@@ -24,18 +26,18 @@ public class ClientTests
         public CocoonStatus GetPlayerStatus(ushort player) => CocoonStatus.Standing;
         public void Send<T>(PacketId id, T packet) where T : IPacketData, new() => Sent.Add((id, packet));
         public IGameRandom GameRandom => this;
-        public ISpawnedEnemy CreateSpawn(uint prefabHash, float x, float y) => null;
+        public ISpawnedEnemy CreateSpawn(uint prefabHash, float x, float y) => new Spawn { Client = Client };
         public IToolCopy CreateToolCopy(ushort player, uint prefab, bool poisoned) { var copy = new Copy(); Copies.Add((player, copy)); return copy; }
         public void PlayToolSound(ToolSoundPacket sound) { }
         public IVisitor Visitor => this;
         public void OnOwnerFrame(EnemyCore root) { }
         public void OnStopOwning(EnemyCore root) { }
-        public void Log(string message) { }
+        public void Log(string message) => Logs.Add(message);
         public void Verbose(string message) { }
         public object Capture() => null;
         public void Restore(object state) { }
         public void Seed(uint seed) { }
-        public bool Possible => false;
+        public bool Possible { get; set; }
         public bool Coming { get; set; }
         public bool Started => false;
         public bool InHisRoom => false;
@@ -50,16 +52,36 @@ public class ClientTests
         public void Remove() => Removed = true;
     }
 
+    private sealed class Spawn : ISpawnedEnemy
+    {
+        public EnemySyncClient Client;
+        public EnemyCore Core;
+        public bool IsValid => true;
+        public EnemyCore Register(uint id, string key) => Core = Client.CreateEnemy(id, key, new Body(), null, false);
+        public void Discard() { }
+    }
+
+    private sealed class Machine : IFsmHandle
+    {
+        public string Name => "Control";
+        public bool IsReady => true;
+        public string ActiveState { get; set; } = "Idle";
+        public bool StateFinished => false;
+        public bool HasState(string state) => state is "Idle" or "Walk";
+        public void EnterMirroredState(string state) => ActiveState = state;
+        public void SendEvent(string eventName) { }
+    }
+
     private sealed class Body : IEnemyBody, IToolSource
     {
         public int Hp { get; set; } = 10;
-        public bool IsDead => false;
+        public bool IsDead { get; set; }
         public bool IsActive { get; set; } = true;
         public EnemyPose Pose => default;
         public void SetPuppetPhysics(bool puppet) { }
         public void SnapTo(float x, float y) { }
-        public void Die(float? direction, byte attackType, byte nailElement) { }
-        public void TakeHit(DamagePacket hit, float multiplier, ushort attackerId) { }
+        public void Die(float? direction, byte attackType, byte nailElement) => IsDead = true;
+        public void TakeHit(DamagePacket hit, float multiplier, ushort attackerId) => Hp -= (int)(hit.Amount * multiplier);
         public void PlayHitEffect(HitEffectPacket hit) { }
         public void ShowDamageEffect(uint effect, int ticks) { }
         public ToolPose ToolPose;
@@ -70,9 +92,115 @@ public class ClientTests
     private static (EnemySyncClient Client, Host Host) Welcomed(ushort id, uint luck = 99, bool randomSync = true)
     {
         var host = new Host();
-        var client = new EnemySyncClient(host, 5);
+        var client = host.Client = new EnemySyncClient(host, 5);
         client.OnWelcome(new WelcomePacket { PlayerId = id, Luck = luck, Settings = new SyncSettings { RandomSync = randomSync } }, "Bone_01");
         return (client, host);
+    }
+
+    /// <summary>Two welcomed players with one enemy 7 that the first owns and the second puppets.</summary>
+    private static (EnemySyncClient Owner, Host OwnerHost, EnemyCore OwnerCore, EnemySyncClient Puppet, Host PuppetHost, EnemyCore PuppetCore) Pair()
+    {
+        var (owner, ownerHost) = Welcomed(1);
+        var (puppet, puppetHost) = Welcomed(2);
+        EnemyCore ownerCore = owner.CreateEnemy(7, "Bone_01/Crawler", new Body(), null, isLarge: false);
+        EnemyCore puppetCore = puppet.CreateEnemy(7, "Bone_01/Crawler", new Body(), null, isLarge: false);
+        owner.OnOwner(new EntityOwnerPacket { GroupId = 7, OwnerId = 1, Epoch = 1 });
+        puppet.OnOwner(new EntityOwnerPacket { GroupId = 7, OwnerId = 1, Epoch = 1 });
+        ownerHost.Sent.Clear();
+        puppetHost.Sent.Clear();
+        return (owner, ownerHost, ownerCore, puppet, puppetHost, puppetCore);
+    }
+
+    private static T Sent<T>(Host host) => host.Sent.Select(s => s.Packet).OfType<T>().Last();
+
+    [Fact]
+    public void WelcomeOfThisProtocolTurnsSyncOnAndAnotherVersionLeavesItOff()
+    {
+        var (client, host) = Welcomed(3);
+        Assert.True(client.Active);
+        Assert.Equal(3, client.LocalId);
+        Assert.Equal("Bone_01", Sent<SceneEnterPacket>(host).Scene);
+
+        var oldHost = new Host();
+        var old = new EnemySyncClient(oldHost, 5);
+        old.OnWelcome(new WelcomePacket { PlayerId = 3, ProtocolVersion = 4 }, "Bone_01");
+        Assert.False(old.Active);
+        Assert.Contains(oldHost.Logs, line => line.Contains("protocol 4") && line.Contains("disabled"));
+        Assert.Empty(oldHost.Sent);
+    }
+
+    [Fact]
+    public void OwnersFsmStateMovesThePuppetsAndThePuppetsOwnPickNeitherGoesOutNorStands()
+    {
+        var (owner, ownerHost, ownerCore, puppet, puppetHost, puppetCore) = Pair();
+        var ownerSlot = new FsmSlot(new Machine(), 0);
+        var machine = new Machine();
+        var puppetSlot = new FsmSlot(machine, 0);
+        ownerCore.SetFsms(new[] { ownerSlot });
+        puppetCore.SetFsms(new[] { puppetSlot });
+
+        owner.OnFsmEnteringState(ownerCore, ownerSlot, "Walk");
+        puppet.OnFsmState(Sent<FsmStatePacket>(ownerHost));
+        puppetHost.Now += 1;
+        puppetCore.Update();
+        Assert.Equal("Walk", machine.ActiveState);
+
+        Assert.True(puppet.ShouldBlockTransition(puppetCore, puppetSlot, "IDLE"));
+        puppet.OnFsmEnteringState(puppetCore, puppetSlot, "Idle");
+        Assert.DoesNotContain(puppetHost.Sent, s => s.Packet is FsmStatePacket);
+        Assert.False(owner.ShouldBlockTransition(ownerCore, ownerSlot, "IDLE"));
+    }
+
+    [Fact]
+    public void PuppetsHitGoesToTheOwnerAndTheOwnersDeathKillsThePuppet()
+    {
+        var (owner, ownerHost, ownerCore, puppet, puppetHost, puppetCore) = Pair();
+        HitPlan plan = puppet.PlanHit(puppetCore, fromRemoteAvatar: false, heroHit: true);
+        Assert.True(plan.Forward);
+        puppet.SendHit(puppetCore, new DamagePacket { Amount = 4 });
+        var (id, hit) = Assert.Single(puppetHost.Sent);
+        Assert.Equal(PacketId.Damage, id);
+
+        owner.OnDamage((DamagePacket)hit);
+        Assert.InRange(ownerCore.Body.Hp, 1, 9);
+        Assert.True(owner.AllowDie(ownerCore, null, 0, 0));
+        puppet.OnDeath(Sent<EntityDeathPacket>(ownerHost));
+        Assert.True(puppetCore.Body.IsDead);
+    }
+
+    [Fact]
+    public void SpawnsMatchAcrossGamesAndOneOnlyTheOwnerHasIsCreatedFromItsNotice()
+    {
+        var (owner, ownerHost, ownerSpawner, replica, replicaHost, replicaSpawner) = Pair();
+        var mine = new Spawn { Client = owner };
+        var theirs = new Spawn { Client = replica };
+        owner.Spawns.OnSpawned(7, ownerSpawner, "Crawler", mine);
+        replica.Spawns.OnSpawned(7, replicaSpawner, "Crawler", theirs);
+        Assert.Null(theirs.Core);
+        replica.Spawns.OnNotice(Sent<SpawnNoticePacket>(ownerHost));
+        Assert.Equal(mine.Core.Key, theirs.Core.Key);
+        Assert.Equal(mine.Core.Id, theirs.Core.Id);
+
+        var onlyOwners = new Spawn { Client = owner };
+        owner.Spawns.OnSpawned(7, ownerSpawner, "Crawler", onlyOwners);
+        SpawnNoticePacket notice = Sent<SpawnNoticePacket>(ownerHost);
+        Assert.Equal(onlyOwners.Core.Id, notice.SpawnId);
+        replica.Spawns.OnNotice(notice);
+        Assert.Null(replica.Get(notice.SpawnId));
+        replica.Spawns.Update(replicaHost.Now + SpawnTracker.CreateDelay);
+        Assert.NotNull(replica.Get(notice.SpawnId));
+    }
+
+    [Fact]
+    public void TeammatesVisitorComesHereUntilTheyClearIt()
+    {
+        var (client, host) = Welcomed(1);
+        host.Possible = true;
+        client.Visitor.OnTeammates(new VisitorPacket { Seq = 1, Coming = true });
+        Assert.True(host.Coming);
+        client.Visitor.OnTeammates(new VisitorPacket { Seq = 2, Coming = false });
+        Assert.False(host.Coming);
+        Assert.DoesNotContain(host.Sent, s => s.Packet is VisitorPacket);
     }
 
     [Fact]
