@@ -12,13 +12,15 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static double timeAsDouble => time;
-        public static float deltaTime { get; internal set; }
+        /// <summary>The frame's real time scaled by timeScale, as in Unity.</summary>
+        public static float deltaTime => unscaledDeltaTime * timeScale;
         public static float unscaledTime => time;
         public static double unscaledTimeAsDouble => time;
-        public static float unscaledDeltaTime => deltaTime;
+        public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; internal set; }
+        public static float timeScale { get; set; } = 1f;
 
-        internal static void Tick(float delta) { frameCount++; deltaTime = delta; time += delta; }
+        internal static void Tick(float delta) { frameCount++; unscaledDeltaTime = delta; time += delta; }
     }
 
     public static class Random
