@@ -108,12 +108,13 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             bool was = activeInHierarchy;
-            MonoBehaviour[] live = GetComponentsInChildren<MonoBehaviour>();
+            // Only a deactivation needs the behaviours that were live before the change.
+            MonoBehaviour[] leaving = was && !value ? GetComponentsInChildren<MonoBehaviour>() : null;
             _active = value;
             if (!was && activeInHierarchy)
                 foreach (MonoBehaviour behaviour in GetComponentsInChildren<MonoBehaviour>()) behaviour.Call("OnEnable");
-            if (was && !activeInHierarchy)
-                foreach (MonoBehaviour behaviour in live) if (behaviour.enabled) behaviour.Call("OnDisable");
+            if (leaving != null)
+                foreach (MonoBehaviour behaviour in leaving) if (behaviour.enabled) behaviour.Call("OnDisable");
         }
 
         public Component AddComponent(Type type)
