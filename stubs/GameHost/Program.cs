@@ -47,9 +47,10 @@ internal static class Program
         new GameObject("BepInEx Chainloader").AddComponent<EnemySyncRevampedPlugin>();
 
         Player player = null;
+        Server host = null;
         if (server)
         {
-            var host = new Server(port);
+            host = new Server(port);
             foreach (SSMP.Api.Server.ServerAddon addon in SSMP.Api.Server.ServerAddon.Registered) addon.Initialize(host);
             Console.WriteLine($"Server listening on 127.0.0.1:{port}");
         }
@@ -76,6 +77,7 @@ internal static class Program
             Frame();
             Thread.Sleep((int)(frame * 1000));
         }
+        host?.Shutdown();
         return 0;
     }
 
@@ -339,6 +341,7 @@ internal sealed class Server : IServerApi, IServerManager, INetServer
     public bool IsStarted { get; }
     public event Action<IServerPlayer> PlayerDisconnectEvent;
     public event Action ServerShutdownEvent;
+    public void Shutdown() => ServerShutdownEvent?.Invoke();
     public IServerPlayer GetPlayer(ushort id) => _players.TryGetValue(id, out Remote player) ? player : null;
 
     public IServerAddonNetworkSender<TPacketId> GetNetworkSender<TPacketId>(SSMP.Api.Server.ServerAddon addon) where TPacketId : Enum =>

@@ -55,6 +55,17 @@ public class ServerTests
     }
 
     [Fact]
+    public void ResetForgetsTheOwnersOfTheLastSession()
+    {
+        Enter(1, "Bone_01");
+        _server.HandleClaim(1, new ClaimPacket { GroupId = 7 });
+        _server.Reset();
+        Enter(2, "Bone_01");
+
+        Assert.Empty(Received<EntityOwnerPacket>(2, PacketId.EntityOwner));
+    }
+
+    [Fact]
     public void ClaimAndReleaseMoveOwnership()
     {
         Enter(1, "Bone_01");
