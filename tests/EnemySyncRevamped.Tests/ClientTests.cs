@@ -169,6 +169,20 @@ public class ClientTests
     }
 
     [Fact]
+    public void OwnersOwnHitsAreNotSentAgainWhenOwnershipMoves()
+    {
+        var (owner, ownerHost, ownerCore, _, _, _) = Pair();
+        ownerCore.Body.TakeHit(new DamagePacket { Amount = 3 }, 1, 1);
+        owner.AfterHit(ownerCore, heroHit: true);
+        owner.OnOwner(new EntityOwnerPacket { GroupId = 7, OwnerId = 2, Epoch = 2 });
+        ownerHost.Sent.Clear();
+
+        ownerCore.Update();
+        Assert.DoesNotContain(ownerHost.Sent, s => s.Id == PacketId.Damage);
+        Assert.Equal(7, ownerCore.Body.Hp);
+    }
+
+    [Fact]
     public void SpawnsMatchAcrossGamesAndOneOnlyTheOwnerHasIsCreatedFromItsNotice()
     {
         var (owner, ownerHost, ownerSpawner, replica, replicaHost, replicaSpawner) = Pair();

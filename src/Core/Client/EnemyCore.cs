@@ -318,9 +318,14 @@ public sealed class EnemyCore
         Role = role;
         _client.Host.Verbose($"'{Key}' is now {role} (owner {OwnerId}, epoch {Epoch})");
         // The host is told before the new role's setup runs, and only when ownership was actually
-        // held.
+        // held. The owner's own hits are already applied and reported, so each member's HP
+        // baseline moves to its current HP and DetectUnexplainedDamage does not send them again.
         if (previous == GroupRole.Owner)
+        {
             _client.Host.OnStopOwning(this);
+            foreach (var member in Members)
+                member.LastObservedHp = member.Body.Hp;
+        }
         switch (role)
         {
             case GroupRole.Puppet:
