@@ -251,11 +251,12 @@ internal sealed class SyncedEnemy : MonoBehaviour, IEnemyBody
 
     private void LateUpdate()
     {
-        // Clears the visibility correction state whenever the remote pose is not followed, so
-        // timings from an earlier stretch don't carry over.
+        // Clears the visibility and clip correction state whenever the remote pose is not followed,
+        // so timings from an earlier stretch don't carry over.
         if (Core == null || !Core.FollowsRemotePose)
         {
             _flags.Reset();
+            _clipMismatchSince = -1f;
             return;
         }
 

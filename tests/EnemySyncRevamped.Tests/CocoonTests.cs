@@ -24,7 +24,7 @@ public class CocoonTests
         public void Log(string message) { }
 
         public bool Exists => true;
-        public bool Dead => false;
+        public bool Dead { get; set; }
         public bool OnGround => true;
         public bool OnSafeGround => true;
         public bool Protected => false;
@@ -71,6 +71,19 @@ public class CocoonTests
         Assert.False(cocoon.IsDown);
         Assert.Equal(3, hero.Health);
         Assert.Equal(new[] { (CocoonStatus.Cocooned, (ushort)25), (CocoonStatus.Cocooned, (ushort)5), (CocoonStatus.Standing, (ushort)0) }, hero.Sent);
+    }
+
+    [Fact]
+    public void HeroThatDiesInTheCocoonStaysDeadToTeammates()
+    {
+        var hero = new Hero();
+        var cocoon = new CocoonCore(hero, hero);
+        cocoon.BlockHeroDamage(false, 2);
+        cocoon.LateUpdate();
+        hero.Dead = true;
+        cocoon.Update(0);
+        Assert.False(cocoon.IsDown);
+        Assert.Equal(CocoonStatus.Dead, hero.Sent[^1].Status);
     }
 
     [Fact]

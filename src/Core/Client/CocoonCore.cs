@@ -306,8 +306,8 @@ namespace EnemySyncRevamped.Core.Client
 
         private void Exit(bool regainControl)
         {
-            // Ends the phase and both timers before touching the hero, then always reports
-            // Standing.
+            // Ends the phase and both timers before touching the hero, then reports Standing, or
+            // Dead when the hero's death is already reported, so teammates don't see it stand.
             _phase = Phase.None;
             _teamWipe.Reset();
             _giveUp.Reset();
@@ -325,7 +325,7 @@ namespace EnemySyncRevamped.Core.Client
                 }
             }
             _spriteHidden = false;
-            SendStatus(CocoonStatus.Standing);
+            SendStatus(_deathReported ? CocoonStatus.Dead : CocoonStatus.Standing);
         }
 
         private void Kill(string reason)
