@@ -18,7 +18,7 @@ using SSMP.Api.Server;
 
 namespace EnemySyncRevamped;
 
-[BepInPlugin(Guid, "Enemy Sync Revamped", "1.0.3")]
+[BepInPlugin(Guid, "Enemy Sync Revamped", ClientAddon.AddonVersion)]
 [BepInDependency("ssmp")]
 [BepInIncompatibility("ixdeza.enemysync.ssmp")]
 public class EnemySyncRevampedPlugin : BaseUnityPlugin

@@ -40,7 +40,7 @@ public class ServerAddon : SSMP.Api.Server.ServerAddon
     /// </summary>
     private Timer _flush;
 
-    protected override string Name => "EnemySyncRevamped";
+    protected override string Name => ClientAddon.AddonName;
     protected override string Version => ClientAddon.AddonVersion;
 
     public override bool NeedsNetwork => true;

@@ -283,7 +283,7 @@ namespace EnemySyncRevamped.Client
             string eventName = transition?.EventName;
             // Applies only to the hero's "Roar and Wound States" FSM, and only to events the core
             // classifies as taking the hero.
-            if (fsm.Name != "Roar and Wound States" || !Core.HeroAttacks.TakesHero(eventName)) return false;
+            if (fsm.Name != Core.HeroAttacks.HeroWoundFsm || !Core.HeroAttacks.TakesHero(eventName)) return false;
             if (BlocksNow()) return true;
 
             // A grab event that was not refused is reported to the core with the enemy running at
@@ -534,7 +534,7 @@ namespace EnemySyncRevamped.Client
                 // Takes the first PlayMakerFSM on the hero named "Roar and Wound States", or
                 // leaves the cache null if there is none.
                 foreach (PlayMakerFSM behaviour in hero.GetComponents<PlayMakerFSM>())
-                    if (behaviour != null && behaviour.FsmName == "Roar and Wound States")
+                    if (behaviour != null && behaviour.FsmName == Core.HeroAttacks.HeroWoundFsm)
                     {
                         _fsm = behaviour;
                         break;

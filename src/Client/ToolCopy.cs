@@ -171,7 +171,7 @@ internal sealed class ToolCopy : IToolCopy
         if (_holder is not null)
         {
             // The visibility of the "Tool Hornet" part sets the holder's Replaced flag.
-            _holder.Replaced = _body.IsVisible("Tool Hornet");
+            _holder.Replaced = _body.IsVisible(HandTools.HornetName);
         }
     }
 

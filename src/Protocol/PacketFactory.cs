@@ -70,7 +70,7 @@ public sealed class HelloPacket : ReliablePacket
     /// <summary>
     /// Defaults to 5, the same default as WelcomePacket.ProtocolVersion.
     /// </summary>
-    public byte ProtocolVersion = 5;
+    public byte ProtocolVersion = ProtocolInfo.Version;
 
     /// <summary>The connecting client is the server's own host.</summary>
     public bool IsServerHost;
@@ -94,8 +94,8 @@ public sealed class WelcomePacket : ReliablePacket
     /// Defaults to ushort.MaxValue, like the player, owner, attacker and target ids in the other
     /// packets here.
     /// </summary>
-    public ushort PlayerId = 65535;
-    public byte ProtocolVersion = 5;
+    public ushort PlayerId = ProtocolInfo.NoPlayer;
+    public byte ProtocolVersion = ProtocolInfo.Version;
 
     /// <summary>Host's luck value.</summary>
     public uint Luck;
@@ -140,7 +140,7 @@ public sealed class SceneEnterPacket : ReliablePacket
 public sealed class EntityOwnerPacket : ReliablePacket
 {
     public uint GroupId;
-    public ushort OwnerId = 65535;
+    public ushort OwnerId = ProtocolInfo.NoPlayer;
     /// <summary>
     /// The same Epoch field also travels in the Release, EntityState, FsmState, EntityHp and
     /// SpawnNotice packets, next to the group id.
@@ -232,7 +232,7 @@ public sealed class EntityStatePacket : IPacketData
     public int Hp;
     public uint HpSeq;
     public int ClipHash;
-    public ushort TargetId = 65535;
+    public ushort TargetId = ProtocolInfo.NoPlayer;
     /// <summary>Visible | Solid.</summary>
     public byte Flags = FlagVisible | FlagSolid;
 
@@ -327,7 +327,7 @@ public sealed class DamagePacket : ReliablePacket
 
     public uint EntityId;
     public uint GroupId;
-    public ushort AttackerId = 65535;
+    public ushort AttackerId = ProtocolInfo.NoPlayer;
     public bool Raw;
     public int Amount;
     /// <summary>
@@ -417,7 +417,7 @@ public sealed class HitEffectPacket : ReliablePacket
 
     public uint EntityId;
     public uint GroupId;
-    public ushort AttackerId = 65535;
+    public ushort AttackerId = ProtocolInfo.NoPlayer;
     public float Direction;
     public byte AttackType;
     public byte NailElement;
@@ -534,7 +534,7 @@ public sealed class EntityHpPacket : ReliablePacket
 
 public sealed class CocoonStatePacket : ReliablePacket
 {
-    public ushort PlayerId = 65535;
+    public ushort PlayerId = ProtocolInfo.NoPlayer;
     public CocoonStatus Status;
     /// <summary>
     /// Hp and MaxHp are ushorts, so each travels in the range 0 to 65535.
@@ -625,8 +625,8 @@ public sealed class SpawnNoticePacket : ReliablePacket
 
 public sealed class CocoonHitPacket : ReliablePacket
 {
-    public ushort TargetPlayerId = 65535;
-    public ushort AttackerId = 65535;
+    public ushort TargetPlayerId = ProtocolInfo.NoPlayer;
+    public ushort AttackerId = ProtocolInfo.NoPlayer;
     /// <summary>
     /// Damage is a ushort here, while DamagePacket.Amount is an int.
     /// </summary>
@@ -686,7 +686,7 @@ public sealed class ToolPacket : IPacketData
     /// </summary>
     public const byte FlagPoisoned = 1 << 1;
 
-    public ushort PlayerId = 65535;
+    public ushort PlayerId = ProtocolInfo.NoPlayer;
     public ushort ToolId;
     public ushort Seq;
 
@@ -788,7 +788,7 @@ public sealed class VisitorPacket : ReliablePacket
 /// and volume.</summary>
 public sealed class ToolSoundPacket : IPacketData
 {
-    public ushort PlayerId = 65535;
+    public ushort PlayerId = ProtocolInfo.NoPlayer;
     public uint Room;
     public uint Clip;
     public float X;

@@ -6,7 +6,7 @@ namespace EnemySyncRevamped.Server {
     /// <summary>The authoritative half of EnemySyncRevamped: server-side handling of enemy sync
     /// packets, pure server logic — it never touches Unity or the mod host.</summary>
     public sealed class EnemySyncServer {
-        public const ushort NoOwner = 65535;
+        public const ushort NoOwner = ProtocolInfo.NoPlayer;
 
         private readonly IServerOutbox _outbox;
         private readonly Func<double> _clock;
@@ -52,7 +52,7 @@ namespace EnemySyncRevamped.Server {
                 player.IsServerHost = packet.IsServerHost;
                 _outbox.Send(PacketId.Welcome, new WelcomePacket {
                     PlayerId = playerId,
-                    ProtocolVersion = 5,
+                    ProtocolVersion = ProtocolInfo.Version,
                     Settings = _settings().Clone(),
                     // The session luck: a fresh value each time the server is reset.
                     Luck = _luck
@@ -444,7 +444,7 @@ namespace EnemySyncRevamped.Server {
             foreach (var spawn in scene.Spawns.Values) {
                 // Mid-game joiners get the stored copy: current position, with Flags marking it a snapshot.
                 var snapshot = spawn.Copy();
-                snapshot.Flags = 1;
+                snapshot.Flags = SpawnNoticePacket.FlagSnapshot;
                 if (scene.Entities.TryGetValue(spawn.SpawnId, out var entity) && entity.State != null) {
                     snapshot.X = entity.State.X;
                     snapshot.Y = entity.State.Y;
@@ -452,7 +452,7 @@ namespace EnemySyncRevamped.Server {
                 _outbox.Send(PacketId.SpawnNotice, snapshot, player.Id);
             }
             // The scene's spawn floors, also for spawners none of whose spawns survive.
-            foreach (var floor in scene.SpawnFloors) _outbox.Send(PacketId.SpawnNotice, new SpawnNoticePacket { GroupId = floor.Key.GroupId, PrefabHash = floor.Key.PrefabHash, Ordinal = floor.Value, Flags = 4 }, player.Id);
+            foreach (var floor in scene.SpawnFloors) _outbox.Send(PacketId.SpawnNotice, new SpawnNoticePacket { GroupId = floor.Key.GroupId, PrefabHash = floor.Key.PrefabHash, Ordinal = floor.Value, Flags = SpawnNoticePacket.FlagFloor }, player.Id);
             foreach (var group in scene.Groups.Values) {
                 SendOwner(group, player.Id);
                 foreach (var state in group.FsmStates.Values) {

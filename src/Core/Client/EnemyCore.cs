@@ -577,8 +577,8 @@ public sealed class EnemyCore
             X = pose.X, Y = pose.Y, ScaleX = pose.ScaleX, Rotation = pose.Rotation,
             VelX = pose.VelX, VelY = pose.VelY, Hp = hp, HpSeq = _hpSeqOut,
             ClipHash = pose.ClipHash, TargetId = target,
-            Flags = (byte)((pose.Visible ? 1 : 0) |
-                           (pose.Solid ? 2 : 0)),
+            Flags = (byte)((pose.Visible ? EntityStatePacket.FlagVisible : 0) |
+                           (pose.Solid ? EntityStatePacket.FlagSolid : 0)),
         });
     }
 
@@ -750,8 +750,8 @@ public sealed class EnemyCore
         {
             X = packet.X, Y = packet.Y, ScaleX = packet.ScaleX, Rotation = packet.Rotation,
             VelX = packet.VelX, VelY = packet.VelY, ClipHash = packet.ClipHash,
-            Visible = (packet.Flags & 1) != 0,
-            Solid = (packet.Flags & 2) != 0,
+            Visible = (packet.Flags & EntityStatePacket.FlagVisible) != 0,
+            Solid = (packet.Flags & EntityStatePacket.FlagSolid) != 0,
         };
         RemotePoseTime = _client.Now;
         // The first pose after none snaps instead of moving.

@@ -171,9 +171,9 @@ namespace EnemySyncRevamped.Core.Client
         {
             // On a version mismatch Welcomed stays false, so Active stays false and every handler
             // and gate lets the game run unchanged.
-            if (packet.ProtocolVersion != 5)
+            if (packet.ProtocolVersion != ProtocolInfo.Version)
             {
-                Host.Log($"Server uses enemy sync protocol {packet.ProtocolVersion}, this client uses 5. Enemy sync disabled.");
+                Host.Log($"Server uses enemy sync protocol {packet.ProtocolVersion}, this client uses {ProtocolInfo.Version}. Enemy sync disabled.");
                 return;
             }
             LocalId = packet.PlayerId;

@@ -115,7 +115,7 @@ namespace EnemySyncRevamped.Core.Client {
                         // next two go out 0.1 s apart. At 0 the tool is removed on a later pass. A
                         // tool never sent is dropped with no packet.
                         tool.GoneLeft--;
-                        Send(tool, now, 1);
+                        Send(tool, now, ToolPacket.FlagGone);
                     }
                     continue;
                 }
@@ -144,7 +144,7 @@ namespace EnemySyncRevamped.Core.Client {
         private void Send(LocalTool tool, double now, byte flags) {
             tool.Sent = true;
             tool.SentAt = now;
-            if (tool.Poisoned) flags |= 2;
+            if (tool.Poisoned) flags |= ToolPacket.FlagPoisoned;
             _client.Host.Send(PacketId.Tool, new ToolPacket {
                 ToolId = tool.Id, Seq = ++tool.Seq, Room = Fnv1a.Hash(_client.CurrentRoom), Prefab = tool.Prefab, Flags = flags,
                 X = tool.Pose.X, Y = tool.Pose.Y, Z = tool.Pose.Z, Rotation = tool.Pose.Rotation,
@@ -191,7 +191,7 @@ namespace EnemySyncRevamped.Core.Client {
             if (!_client.Active || packet.PlayerId == _client.LocalId || packet.Room != Fnv1a.Hash(_client.CurrentRoom)) return;
             double now = _client.Now;
             uint key = ((uint)packet.PlayerId << 16) | packet.ToolId;
-            bool gone = (packet.Flags & 1) != 0;
+            bool gone = (packet.Flags & ToolPacket.FlagGone) != 0;
             // Seq is compared with wraparound: the difference cast to short is positive when the
             // packet is newer. A stored 65535 and an incoming 2 give 3, so the packet is accepted.
             // A tool already marked gone accepts nothing more.
@@ -202,7 +202,7 @@ namespace EnemySyncRevamped.Core.Client {
                 // The copy takes its prefab and poison flag from the first packet; later packets
                 // do not change them.
                 _remote[key] = tool = new RemoteTool();
-                tool.Copy = _client.Host.CreateToolCopy(packet.PlayerId, packet.Prefab, (packet.Flags & 2) != 0);
+                tool.Copy = _client.Host.CreateToolCopy(packet.PlayerId, packet.Prefab, (packet.Flags & ToolPacket.FlagPoisoned) != 0);
             }
             bool firstPacket = !tool.Heard;
             tool.Heard = true;
