@@ -206,8 +206,8 @@ namespace EnemySyncRevamped.Client
                 return 0;
             }
 
-            var pd = GameManager.instance;
-            if (pd != null && pd.sm != null && pd.sm.HeroKeepHealth)
+            var gm = GameManager.instance;
+            if (gm != null && gm.sm != null && gm.sm.HeroKeepHealth)
             {
                 return 0;
             }

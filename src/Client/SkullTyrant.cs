@@ -68,7 +68,5 @@ namespace EnemySyncRevamped.Client
                 return string.Equals(next, Room, System.StringComparison.OrdinalIgnoreCase);
             }
         }
-
-        public SkullTyrant() { }
     }
 }

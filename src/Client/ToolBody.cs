@@ -278,7 +278,7 @@ internal sealed class ToolBody
                 continue;
             }
 
-            Show(body, part, in look[part], had ? before[part] : (ToolPartLook?)null);
+            Show(body, part, in look[part], had ? before[part] : null);
         }
 
         return look;

@@ -303,5 +303,4 @@ internal sealed class ToolCopy : IToolCopy
     /// IsAssignableFrom lets a requirement for a base type cover any derived component.
     /// </summary>
     private static bool Needs(Type needed, Type type) => needed != null && needed.IsAssignableFrom(type);
-    void IToolCopy.Move(in ToolPose pose) => Move(pose);
 }

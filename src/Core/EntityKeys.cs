@@ -62,10 +62,9 @@ public static class Fnv1a
             return hash;
         }
 
-        string text2 = text;
-        for (int i = 0; i < text2.Length; i++)
+        for (int i = 0; i < text.Length; i++)
         {
-            char unit = text2[i];
+            char unit = text[i];
             // Both bytes of each code unit are hashed, low then high, taken arithmetically so the
             // result does not depend on machine byte order.
             hash ^= (byte)(unit & 0xFF);

@@ -25,7 +25,7 @@ internal static class FsmUpdateScope
         scope = default;
         if (!EnemySync.Active)
             return;
-        if (FsmGate.TryGetSynced(fsm, out var core, out var slot))
+        if (FsmGate.TryGetSynced(fsm, out _, out var slot))
         {
             EnemySync.Client.Random.BeginUpdate(slot);
             scope.Random = true;

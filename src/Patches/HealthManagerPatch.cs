@@ -84,9 +84,7 @@ internal static class Patch_HealthManager_TakeDamage
     /// </summary>
     private static void Postfix(HealthManager __instance, bool __state)
     {
-        EnemySyncClient client = EnemySync.Client;
-
-        client.AfterHit(EnemyRegistry.Get(__instance)?.Core, __state);
+        EnemySync.Client.AfterHit(EnemyRegistry.Get(__instance)?.Core, __state);
     }
 
     /// <summary>
@@ -109,8 +107,7 @@ internal static class Patch_HealthManager_TakeDamage
 
     /// <summary>
     /// Hazard and spike hits never share an effect. A hit with no damage still counts only when its
-    /// effect type is WeakHit; the (int) cast drops fractions, so 0.9 counts as 0. Every other hit
-    /// then depends on the enemy's immunity check.
+    /// effect type is WeakHit. Every other hit then depends on the enemy's immunity check.
     /// </summary>
     private static bool HasHitEffect(HealthManager hm, in HitInstance hit)
     {
@@ -119,7 +116,7 @@ internal static class Patch_HealthManager_TakeDamage
             return false;
         }
 
-        if ((int)hit.DamageDealt <= 0 && hit.HitEffectsType != EnemyHitEffectsProfile.EffectsTypes.WeakHit)
+        if (hit.DamageDealt <= 0 && hit.HitEffectsType != EnemyHitEffectsProfile.EffectsTypes.WeakHit)
         {
             return false;
         }
@@ -153,7 +150,7 @@ internal static class Patch_HealthManager_TakeDamage
     /// </summary>
     private static DamagePacket ToPacket(in HitInstance hit, HealthManager hm)
     {
-        DamagePacket packet = new()
+        return new DamagePacket
         {
             Amount = hm.ApplyDamageScaling(hit).DamageDealt,
             Direction = hit.GetActualDirection(hm.transform),
@@ -168,8 +165,6 @@ internal static class Patch_HealthManager_TakeDamage
             CriticalHit = hit.CriticalHit,
             NonLethal = hit.NonLethal,
         };
-
-        return packet;
     }
 }
 

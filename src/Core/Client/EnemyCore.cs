@@ -964,7 +964,7 @@ public sealed class EnemyCore
         }
         // HP is forced to zero before Die runs; RemoteDeathScope wraps the call.
         if (Body.Hp > 0) Body.Hp = 0;
-        float? direction = packet.HasDirection ? packet.Direction : (float?)null;
+        float? direction = packet.HasDirection ? packet.Direction : null;
         using (_client.RemoteDeathScope(this))
         {
             try
@@ -988,7 +988,7 @@ public sealed class EnemyCore
         {
             int amount = packet.Raw
                 ? RawDamage.Apply(packet.Amount, factor)
-                : Math.Max(1, (int)System.Math.Round(packet.Amount * packet.Multiplier * factor));
+                : Math.Max(1, (int)Math.Round(packet.Amount * packet.Multiplier * factor));
             if (amount <= 0) return;
 
             Body.Hp -= amount;
