@@ -51,20 +51,18 @@ namespace EnemySyncRevamped.Core.Client
 
         public CocoonStatus GetStatus(ushort id)
         {
-            (CocoonStatus, ushort, ushort) state;
             // Unknown players read as Standing.
-            return _states.TryGetValue(id, out state) ? state.Item1 : CocoonStatus.Standing;
+            return _states.TryGetValue(id, out var state) ? state.Status : CocoonStatus.Standing;
         }
 
         /// <summary>True only for a cocooned player.</summary>
         public bool TryGetCocoon(ushort id, out ushort hp, out ushort maxHp)
         {
             hp = maxHp = 0;
-            (CocoonStatus, ushort, ushort) state;
-            if (!_states.TryGetValue(id, out state) || state.Item1 != CocoonStatus.Cocooned)
+            if (!_states.TryGetValue(id, out var state) || state.Status != CocoonStatus.Cocooned)
                 return false;
-            hp = state.Item2;
-            maxHp = state.Item3;
+            hp = state.Hp;
+            maxHp = state.Max;
             return true;
         }
 

@@ -89,7 +89,7 @@ namespace EnemySyncRevamped.Core.Client
         }
 
         // The first free ordinal from the next one on, so a spawner's first enemy is ordinal 0.
-        private void RegisterNumbered(ISpawnedEnemy target, (uint, uint) kind, string prefab, EnemyCore ownedSpawner)
+        private void RegisterNumbered(ISpawnedEnemy target, (uint SpawnerId, uint PrefabHash) kind, string prefab, EnemyCore ownedSpawner)
         {
             // A kind never seen starts at ordinal 0, because TryGetValue leaves the default.
             _nextOrdinal.TryGetValue(kind, out var ordinal);
@@ -99,7 +99,7 @@ namespace EnemySyncRevamped.Core.Client
             // only a log line is written.
             for (int attempt = 0; attempt < 16; attempt++)
             {
-                var key = Key(kind.Item1, prefab, ordinal);
+                var key = Key(kind.SpawnerId, prefab, ordinal);
                 var id = Fnv1a.Hash(key);
 
                 if (_client.Get(id) == null)
@@ -115,7 +115,7 @@ namespace EnemySyncRevamped.Core.Client
                 ordinal++;
             }
 
-            _client.Host.Verbose($"No free spawn ID for '{prefab}' from {kind.Item1}; keeping it local");
+            _client.Host.Verbose($"No free spawn ID for '{prefab}' from {kind.SpawnerId}; keeping it local");
         }
 
         // Registers under the owner's identity so replicas match the same enemy, and discards a
@@ -133,7 +133,7 @@ namespace EnemySyncRevamped.Core.Client
                 (notice.GroupId, notice.PrefabHash), notice.Ordinal, false);
         }
 
-        private Tracked Register(ISpawnedEnemy target, uint id, string key, (uint, uint) kind, uint ordinal,
+        private Tracked Register(ISpawnedEnemy target, uint id, string key, (uint SpawnerId, uint PrefabHash) kind, uint ordinal,
             bool selfNumbered)
         {
             // Noted before target.Register, so the ordinal is used up even when registration
@@ -164,7 +164,7 @@ namespace EnemySyncRevamped.Core.Client
 
             // Announced only where this game owns the live spawner, which covers self-numbered
             // spawns and announced ones created here after the group became owned.
-            var spawner = _client.Get(kind.Item1)?.Root;
+            var spawner = _client.Get(kind.SpawnerId)?.Root;
             if (spawner is { EffectiveRole: GroupRole.Owner } and { IsDeadNet: false })
                 Announce(tracked, spawner);
 
@@ -180,7 +180,7 @@ namespace EnemySyncRevamped.Core.Client
             {
                 GroupId = spawner.Id,
                 Epoch = spawner.Epoch,
-                PrefabHash = tracked.Kind.Item2,
+                PrefabHash = tracked.Kind.PrefabHash,
                 Ordinal = tracked.Ordinal,
                 SpawnId = tracked.Core.Id,
                 X = pose.X,
@@ -251,15 +251,15 @@ namespace EnemySyncRevamped.Core.Client
         }
 
         // The lowest-numbered waiting ordinal of the kind, so wave after wave is taken in order.
-        private Notice TakeNotice((uint, uint) kind)
+        private Notice TakeNotice((uint SpawnerId, uint PrefabHash) kind)
         {
             // Snapshot notices are never taken here. Among queued ordinals 7, 5 and 6 of the kind,
             // 5 is taken and removed from the queue.
             Notice best = null;
             foreach (var notice in _notices)
             {
-                if (notice.Packet.IsSnapshot || notice.Packet.GroupId != kind.Item1 ||
-                    notice.Packet.PrefabHash != kind.Item2)
+                if (notice.Packet.IsSnapshot || notice.Packet.GroupId != kind.SpawnerId ||
+                    notice.Packet.PrefabHash != kind.PrefabHash)
                     continue;
                 if (best == null || notice.Packet.Ordinal < best.Packet.Ordinal)
                     best = notice;
@@ -302,7 +302,7 @@ namespace EnemySyncRevamped.Core.Client
 
             foreach (var tracked in _tracked)
             {
-                if (tracked.Kind.Item1 != root.Id || !IsCurrent(tracked))
+                if (tracked.Kind.SpawnerId != root.Id || !IsCurrent(tracked))
                     continue;
 
                 // Owning the group settles any pending confirmation, and live, active spawns are
@@ -321,7 +321,7 @@ namespace EnemySyncRevamped.Core.Client
             var waitUntil = _client.Now + ConfirmWait;
             foreach (var tracked in _tracked)
             {
-                if (tracked.Kind.Item1 == root.Id && tracked.SelfNumbered)
+                if (tracked.Kind.SpawnerId == root.Id && tracked.SelfNumbered)
                     tracked.ConfirmBy = waitUntil;
             }
         }
@@ -406,7 +406,7 @@ namespace EnemySyncRevamped.Core.Client
                     continue;
 
                 _pending.RemoveAt(i);
-                var owner = _client.Get(pending.Kind.Item1)?.Root;
+                var owner = _client.Get(pending.Kind.SpawnerId)?.Root;
                 // Once AdoptionWait passes with no announcement, a live spawner owned here numbers
                 // the spawn itself; any other spawner state discards it.
                 if (owner is { IsDeadNet: false } and { EffectiveRole: GroupRole.Owner })
@@ -452,7 +452,7 @@ namespace EnemySyncRevamped.Core.Client
                 // An enemy that stays disabled while alive and its spawner is still active was
                 // removed by the game without saying so; the others are told, so they stop
                 // counting it.
-                var spawner = _client.Get(tracked.Kind.Item1)?.Root;
+                var spawner = _client.Get(tracked.Kind.SpawnerId)?.Root;
                 var spawnerOwned = core.Root.EffectiveRole == GroupRole.Owner
                     || (spawner is { EffectiveRole: GroupRole.Owner });
 
@@ -503,7 +503,7 @@ namespace EnemySyncRevamped.Core.Client
 
             if (core.IsDeadNet || tracked.Room != _client.CurrentRoom)
                 return;
-            var spawner = _client.Get(tracked.Kind.Item1)?.Root;
+            var spawner = _client.Get(tracked.Kind.SpawnerId)?.Root;
             // Reported when this game owns the enemy itself or its spawner.
             if (core.Root.EffectiveRole == GroupRole.Owner || (spawner is { EffectiveRole: GroupRole.Owner }))
                 SendRemoved(tracked, spawner);
@@ -516,9 +516,9 @@ namespace EnemySyncRevamped.Core.Client
             // position.
             _client.Host.Send(PacketId.SpawnNotice, new SpawnNoticePacket
             {
-                GroupId = tracked.Kind.Item1,
+                GroupId = tracked.Kind.SpawnerId,
                 Epoch = spawner?.Epoch ?? 0,
-                PrefabHash = tracked.Kind.Item2,
+                PrefabHash = tracked.Kind.PrefabHash,
                 Ordinal = tracked.Ordinal,
                 SpawnId = core.Id,
                 Flags = SpawnNoticePacket.FlagRemoved,
@@ -542,7 +542,7 @@ namespace EnemySyncRevamped.Core.Client
         /// <summary>
         /// Only raises the value: with next 4, noting 2 keeps 4 and noting 6 makes it 7.
         /// </summary>
-        private void NoteOrdinal((uint, uint) kind, uint ordinal)
+        private void NoteOrdinal((uint SpawnerId, uint PrefabHash) kind, uint ordinal)
         {
             _nextOrdinal.TryGetValue(kind, out var next);
             if (ordinal + 1 > next)
