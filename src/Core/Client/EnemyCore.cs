@@ -546,7 +546,7 @@ public sealed class EnemyCore
             _lastStateSentAt = -100;
         }
         // With nobody listening, the pose goes out at most once per second.
-        if (!_client.HasAudience && now - _lastStateSentAt < 1f) return;
+        if (!_client.HasAudience && now - _lastStateSentAt < HeartbeatInterval) return;
 
         var pose = Body.Pose;
         int hp = Body.Hp;
@@ -564,7 +564,7 @@ public sealed class EnemyCore
             || pose.Visible != _lastSent.Visible || pose.Solid != _lastSent.Solid
             || hp != _lastSentHpInState || target != _lastSentTarget;
         // An unchanged pose is still sent once per second so listeners keep receiving it.
-        if (!changed && now - _lastStateSentAt < 1f) return;
+        if (!changed && now - _lastStateSentAt < HeartbeatInterval) return;
 
         _lastSent = pose;
         _lastSentHpInState = hp;
