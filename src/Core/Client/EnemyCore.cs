@@ -323,8 +323,7 @@ public sealed class EnemyCore
         if (previous == GroupRole.Owner)
         {
             _client.Host.OnStopOwning(this);
-            foreach (var member in Members)
-                member.LastObservedHp = member.Body.Hp;
+            ReseatGroupHpBaselines();
         }
         switch (role)
         {
@@ -368,6 +367,16 @@ public sealed class EnemyCore
     {
         foreach (var member in Members)
             member.SyncPhysics();
+    }
+
+    /// <summary>
+    /// Moves every member's HP baseline to its current HP, so DetectUnexplainedDamage does not
+    /// count a change that is already accounted for.
+    /// </summary>
+    private void ReseatGroupHpBaselines()
+    {
+        foreach (var member in Members)
+            member.LastObservedHp = member.Body.Hp;
     }
 
     /// <summary>
@@ -830,8 +839,7 @@ public sealed class EnemyCore
         // After mirrored states ran, every member's HP baseline is re-seated so
         // DetectUnexplainedDamage does not count HP they changed.
         if (!applied) return;
-        foreach (var member in Members)
-            member.LastObservedHp = member.Body.Hp;
+        ReseatGroupHpBaselines();
     }
 
     // ----------------------------------------------------------------------- damage
